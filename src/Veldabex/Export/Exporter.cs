@@ -12,6 +12,7 @@ using System.Linq;
 using Veldabex.BizObjects;
 using Veldabex.DataAccess;
 using VIWIS.Utils;
+using WELRODOR.Utils;
 using Veldabex.ConfigurationSections;
 using FlexCel.Core;
 using FlexCel.Render;

@@ -9,7 +9,7 @@ using log4net;
 using WELRODOR.Utils;
 
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.BOReports;
+using static Veldabex.BizObjects.BOReports;
 using Veldabex.ConfigurationSections;
 
 namespace Veldabex.Export

@@ -5,7 +5,7 @@ using System.Net.Mime;
 using FlexCel.XlsAdapter;
 using log4net;
 using Veldabex.BizObjects;
-using Veldabex.BizObjects.Mandator;
+using static Veldabex.BizObjects.Mandator;
 using Veldabex.DataAccess;
 using Veldabex.Web.Model.AdminTool;
 using Veldabex.Web.Model.AdminTool.ContentManagement;
@@ -42,6 +42,21 @@ namespace Veldabex.Export.Trainings
 			: base(mandatorId, user)
 		{
 			_fileClass = BOFiles.FileClasses.TrainingXls;
+		}
+
+		/// <summary>
+		///   The XLS sheet is an import only; there is nothing to export.
+		/// </summary>
+		public override bool ExportToFile(string[] itemsToExport, string filePath)
+		{
+			WriteError("Training events cannot be exported to an XLS import sheet");
+			return false;
+		}
+
+		public override bool ExportToStream(string[] itemsToExport, StreamWriter stream)
+		{
+			WriteError("Training events cannot be exported to an XLS import sheet");
+			return false;
 		}
 
 		public override bool ImportFromFile(Guid fileId, bool updateExistingEntries = false)
