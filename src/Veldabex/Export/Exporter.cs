@@ -301,10 +301,9 @@ namespace Veldabex.Export
 
         public void RedirectToError(string message)
         {
-            // The message is URL-encoded, not JavaScript-escaped, so the alert shows the encoded
-            // form, for example "+" instead of spaces.
+            // The message is escaped for the JavaScript string, so the alert shows it as written.
             string script =
-                    "<script type='text/javascript'>alert('" + StringChecker.UrlEncode(message) + "');</script>";
+                    "<script type='text/javascript'>alert('" + CommonHelper.EscapeJavascriptString(message) + "');</script>";
             _page.ClientScript.RegisterStartupScript(GetType(), "PopupErrorMessage", script);
         }
 
