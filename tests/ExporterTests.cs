@@ -32,7 +32,7 @@ namespace Veldabex.Export.Tests
         [Fact]
         public void CsvExport_StoresWrittenLinesAndRegistersScripts()
         {
-            var context = TestData.CreateContext(new StringWriter());
+            var context = TestData.CreateContext();
             var page = TestData.CreatePage(context);
             var exporter = new Exporter(context, page, TestData.CreateUser());
 
@@ -57,7 +57,7 @@ namespace Veldabex.Export.Tests
         [Fact]
         public void RedirectToError_ShowsTheMessageAsWritten()
         {
-            var context = TestData.CreateContext(new StringWriter());
+            var context = TestData.CreateContext();
             var page = TestData.CreatePage(context);
             new Exporter(context, page, TestData.CreateUser()).RedirectToError("Can't export: 50% done");
 
@@ -67,7 +67,7 @@ namespace Veldabex.Export.Tests
         [Fact]
         public void ParticipantListCsv_HoldsHeadlineListTableAndFooter()
         {
-            var context = TestData.CreateContext(new StringWriter());
+            var context = TestData.CreateContext();
             var page = TestData.CreatePage(context);
             var subHeadline = new StringBuilder(@"Date: 01.03.2027\nTrainer: Smith");
 

@@ -24,7 +24,7 @@ namespace Veldabex.Export.Tests
 
         static TestData()
         {
-            CreateContext(new StringWriter());
+            CreateContext();
         }
 
         public static Guid CreateMandator(ExportFormat participantListFormat = ExportFormat.Excel)
@@ -44,12 +44,19 @@ namespace Veldabex.Export.Tests
             return AppUser.Get(userId, true);
         }
 
-        /// <summary>A request to /app/page.aspx with its response written to output.</summary>
-        public static HttpContext CreateContext(StringWriter output)
+        /// <summary>A request to /app/page.aspx; its response is kept in the returned request.</summary>
+        public static HttpContext CreateContext(out TestRequest request)
         {
-            var context = new HttpContext(new SimpleWorkerRequest("/app", Path.GetTempPath(), "page.aspx", "", output));
+            request = new TestRequest();
+            var context = new HttpContext(request);
             UseAppConfig();
             return context;
+        }
+
+        public static HttpContext CreateContext()
+        {
+            TestRequest request;
+            return CreateContext(out request);
         }
 
         /// <summary>
@@ -58,7 +65,12 @@ namespace Veldabex.Export.Tests
         public static Page CreatePage(HttpContext context)
         {
             var page = new Page();
-            typeof(Page).GetField("_context", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(page, context);
+            foreach (FieldInfo field in typeof(Page).GetFields(BindingFlags.NonPublic | BindingFlags.Instance))
+            {
+                if (field.FieldType == typeof(HttpContext)) field.SetValue(page, context);
+                if (field.FieldType == typeof(HttpResponse)) field.SetValue(page, context.Response);
+                if (field.FieldType == typeof(HttpRequest)) field.SetValue(page, context.Request);
+            }
             UseAppConfig();
             return page;
         }
@@ -90,5 +102,18 @@ namespace Veldabex.Export.Tests
                 field.SetValue(null, Activator.CreateInstance(client, true));
             }
         }
+    }
+
+    /// <summary>Keeps the status, headers and body that the application sends.</summary>
+    internal class TestRequest : SimpleWorkerRequest
+    {
+        public TestRequest() : base("/app", Path.GetTempPath(), "page.aspx", "", new StringWriter()) { }
+
+        public Dictionary<string, string> Headers { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public MemoryStream Body { get; } = new MemoryStream();
+
+        public override void SendKnownResponseHeader(int index, string value) { Headers[GetKnownResponseHeaderName(index)] = value; }
+        public override void SendUnknownResponseHeader(string name, string value) { Headers[name] = value; }
+        public override void SendResponseFromMemory(byte[] data, int length) { Body.Write(data, 0, length); }
     }
 }

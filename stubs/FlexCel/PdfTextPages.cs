@@ -62,21 +62,31 @@ namespace FlexCel.Pdf
         }
 
         /// <summary>
-        /// The standard fonts carry only the Latin-1 characters; anything else becomes '?', tabs
-        /// become spaces.
+        /// PdfPig writes the standard fonts in their standard encoding, which has the ASCII
+        /// characters only: umlauts are spelled out (ü as ue), other accents dropped, and what is
+        /// left outside ASCII becomes '?'; tabs become spaces.
         /// </summary>
         private static string Printable(string text)
         {
             var sb = new StringBuilder();
             foreach (char c in text ?? string.Empty)
             {
-                if (c == '\t') sb.Append(' ');
+                int spelled = Umlauts.IndexOf(c);
+                if (spelled >= 0) sb.Append(UmlautsSpelled[spelled]);
+                else if (c == '\t') sb.Append(' ');
                 else if (c == '\r') continue;
-                else if ((c >= ' ' && c <= '~') || (c >= '\u00A0' && c <= '\u00FF')) sb.Append(c);
-                else sb.Append('?');
+                else if (c >= ' ' && c <= '~') sb.Append(c);
+                else
+                {
+                    char plain = c.ToString().Normalize(NormalizationForm.FormD)[0];
+                    sb.Append(plain >= ' ' && plain <= '~' ? plain : '?');
+                }
             }
             return sb.ToString();
         }
+
+        private const string Umlauts = "äöüÄÖÜß";
+        private static readonly string[] UmlautsSpelled = { "ae", "oe", "ue", "Ae", "Oe", "Ue", "ss" };
 
         private static IEnumerable<string> Wrap(string text, string fontName, double fontSize, bool landscape)
         {

@@ -382,6 +382,8 @@ namespace FlexCel.XlsAdapter
                 style.DataFormat = workbook.CreateDataFormat().GetFormat(format.Format);
 
             var font = (XSSFFont)workbook.CreateFont();
+            font.FontName = "Calibri";
+            font.FontHeightInPoints = 11;
             font.IsBold = (format.Font.Style & TFlxFontStyles.Bold) != 0;
             font.IsItalic = (format.Font.Style & TFlxFontStyles.Italic) != 0;
             font.IsStrikeout = (format.Font.Style & TFlxFontStyles.StrikeOut) != 0;

@@ -604,10 +604,8 @@ namespace Veldabex.Export
                                 hasNoHeader &= String.IsNullOrEmpty(column.Caption);
                                 String caption = (column.Caption == String.Empty) ? column.ColumnName : column.Caption;
                                 _xlsFile.SetCellValue(1 + offset, activeColumn, caption);
-                                // This tests the handler-wide _niceFormat, not the per-table
-                                // nice_format, so a table-level "NiceFormat" override does not
-                                // affect header formatting or widths.
-                                if (_niceFormat)
+                                // The per-table nice_format decides, as for the rows below.
+                                if (nice_format)
                                 {
                                     _xlsFile.SetCellFormat(1 + offset, activeColumn, ColID);
                                     _xlsFile.SetColWidth(activeColumn, (int)(FlexCel.Core.ExcelMetrics.ColMult(_xlsFile) * ColumnWidth));

@@ -15,9 +15,8 @@ namespace Veldabex.Export
     {
 
         /// <summary>
-        /// CSV is configured step by step: Encoding must be set before LoadData so the data is
-        /// written with it, and ResultFormat is assigned only after loading, so it does not shape
-        /// the CSV content.
+        /// CSV is configured step by step: Encoding and ResultFormat must be set before LoadData so
+        /// the data is written with them.
         /// </summary>
         public static IFileHandler GetObject(Helper.ExportFormat format, DataSet dataSetSource, Veldabex.BizObjects.BOReports.ResultFormat resultFormat, bool multiPage, Encoding encoding)
         {
@@ -31,8 +30,8 @@ namespace Veldabex.Export
                 case Helper.ExportFormat.CSV:
                     ret = new CSVFileHandler();
                     ret.Encoding = encoding;
-                    ret.LoadData(dataSetSource, new System.IO.MemoryStream());
                     ret.ResultFormat = resultFormat;
+                    ret.LoadData(dataSetSource, new System.IO.MemoryStream());
                     break;
 
                 case Helper.ExportFormat.PDF:

@@ -1,0 +1,41 @@
+using System.IO;
+using System.Linq;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using UglyToad.PdfPig;
+
+namespace Veldabex.Export.Tests
+{
+    /// <summary>Reads the produced files back with NPOI and PdfPig.</summary>
+    internal static class FileReaders
+    {
+        public static IWorkbook Workbook(byte[] data)
+        {
+            return new XSSFWorkbook(new MemoryStream(data));
+        }
+
+        /// <summary>The text of the cell at the 1-based row and column; null when empty.</summary>
+        public static string Cell(this ISheet sheet, int row, int col)
+        {
+            ICell cell = sheet.GetRow(row - 1)?.GetCell(col - 1);
+            return cell == null ? null : new DataFormatter().FormatCellValue(cell);
+        }
+
+        public static string PdfText(byte[] data)
+        {
+            using (var document = PdfDocument.Open(data))
+            {
+                return string.Join("\n", document.GetPages().Select(p => p.Text));
+            }
+        }
+
+        public static bool PdfIsLandscape(byte[] data)
+        {
+            using (var document = PdfDocument.Open(data))
+            {
+                var page = document.GetPage(1);
+                return page.Width > page.Height;
+            }
+        }
+    }
+}
