@@ -81,9 +81,9 @@ namespace Veldabex.Export
             this._xlsFile.ActiveFileName = "MDA";
             foreach (DataTable dt in dataTables)
             {
-                // currentSheet starts at 1 and is never 0 here, so every sheet receives 0 and gets
+                // Only the first sheet gets the caller's header position; every later sheet gets
                 // its header on row 1.
-                this.WriteDataTable(dt, currentSheet == 0 ? exportColumnNamesPosition : 0, currentSheet);
+                this.WriteDataTable(dt, currentSheet == 1 ? exportColumnNamesPosition : 0, currentSheet);
                 currentSheet++;
             }
             _xlsStream = new MemoryStream();
