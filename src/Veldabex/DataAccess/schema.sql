@@ -59,3 +59,56 @@ CREATE TABLE IF NOT EXISTS learning_contents (
     display_text text NOT NULL,
     PRIMARY KEY (mandator_id, content_key)
 );
+
+-- Trainings (also the titles that training events belong to), trainers and training events.
+CREATE TABLE IF NOT EXISTS trainings (
+    id uuid PRIMARY KEY,
+    mandator_id uuid NOT NULL,
+    title text NOT NULL,
+    description text,
+    item_type_id integer,
+    language_id integer,
+    education_time integer NOT NULL DEFAULT 0,
+    learning_type_id integer,
+    learning_content text,
+    is_visible_in_education_card integer,
+    location text,
+    start_date timestamp,
+    end_date timestamp,
+    is_published boolean NOT NULL DEFAULT false,
+    created_by integer,
+    created timestamp NOT NULL DEFAULT LOCALTIMESTAMP
+);
+
+CREATE TABLE IF NOT EXISTS trainers (
+    id uuid PRIMARY KEY,
+    mandator_id uuid NOT NULL,
+    firstname text,
+    lastname text NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS training_events (
+    id uuid PRIMARY KEY,
+    training_id uuid NOT NULL REFERENCES trainings(id),
+    mandator_id uuid NOT NULL,
+    title text,
+    title_for_learners text,
+    location text,
+    start_date timestamp,
+    end_date timestamp,
+    course_units text,
+    education_time integer NOT NULL DEFAULT 0,
+    inherit_education_time boolean NOT NULL DEFAULT false,
+    learning_type_id integer,
+    learning_content text,
+    is_published boolean NOT NULL DEFAULT false,
+    show_in_appointments_calendar boolean NOT NULL DEFAULT false,
+    created_by integer,
+    created timestamp NOT NULL DEFAULT LOCALTIMESTAMP
+);
+
+CREATE TABLE IF NOT EXISTS training_event_trainers (
+    event_id uuid NOT NULL REFERENCES training_events(id) ON DELETE CASCADE,
+    trainer_id uuid NOT NULL REFERENCES trainers(id),
+    PRIMARY KEY (event_id, trainer_id)
+);
