@@ -112,3 +112,99 @@ CREATE TABLE IF NOT EXISTS training_event_trainers (
     trainer_id uuid NOT NULL REFERENCES trainers(id),
     PRIMARY KEY (event_id, trainer_id)
 );
+
+-- Reports, their parameters and parameter types, and what reports and types are assigned to.
+CREATE TABLE IF NOT EXISTS reports (
+    id uuid PRIMARY KEY,
+    codekey text,
+    category_codekey text,
+    name text NOT NULL,
+    description text,
+    created timestamp NOT NULL DEFAULT LOCALTIMESTAMP,
+    created_by text,
+    created_by_user_id integer,
+    modified timestamp,
+    modified_by text,
+    modified_by_user_id integer,
+    format_id integer NOT NULL DEFAULT 0,
+    command_type_id integer,
+    command text,
+    export_handler text,
+    admin_control text,
+    extra_params text,
+    export_multiple_tables_to_sheets integer NOT NULL DEFAULT 0,
+    dates_with_time integer NOT NULL DEFAULT 0,
+    mandator_mode integer NOT NULL DEFAULT 0,
+    mandator_id uuid,
+    is_standard integer NOT NULL DEFAULT 0,
+    is_used_by_menu integer NOT NULL DEFAULT 0,
+    import_file_name text
+);
+
+CREATE TABLE IF NOT EXISTS report_roles (
+    report_id uuid NOT NULL REFERENCES reports(id) ON DELETE CASCADE,
+    role_id integer NOT NULL,
+    PRIMARY KEY (report_id, role_id)
+);
+
+CREATE TABLE IF NOT EXISTS report_mandators (
+    report_id uuid NOT NULL REFERENCES reports(id) ON DELETE CASCADE,
+    mandator_id uuid NOT NULL REFERENCES mandators(id),
+    PRIMARY KEY (report_id, mandator_id)
+);
+
+CREATE TABLE IF NOT EXISTS report_formats (
+    report_id uuid NOT NULL REFERENCES reports(id) ON DELETE CASCADE,
+    format integer NOT NULL,
+    PRIMARY KEY (report_id, format)
+);
+
+CREATE TABLE IF NOT EXISTS report_parameter_types (
+    id uuid PRIMARY KEY,
+    mandator_id uuid,
+    is_system boolean NOT NULL DEFAULT false,
+    name text,
+    type integer NOT NULL DEFAULT 0,
+    query text,
+    report_id uuid,
+    data_value_field text,
+    data_text_field text
+);
+
+CREATE TABLE IF NOT EXISTS report_parameters (
+    id uuid PRIMARY KEY,
+    mandator_id uuid,
+    is_system boolean NOT NULL DEFAULT false,
+    name text,
+    query_parameter_name text,
+    parameter_type_id uuid
+);
+
+-- A parameter's settings in the context of a report.
+CREATE TABLE IF NOT EXISTS report_parameter_assignments (
+    report_id uuid NOT NULL REFERENCES reports(id) ON DELETE CASCADE,
+    parameter_id uuid NOT NULL REFERENCES report_parameters(id) ON DELETE CASCADE,
+    position serial,
+    is_required boolean NOT NULL DEFAULT false,
+    allow_multi_select boolean NOT NULL DEFAULT false,
+    display_name text,
+    default_value text,
+    width_pixels integer,
+    render_hint integer NOT NULL DEFAULT 0,
+    PRIMARY KEY (report_id, parameter_id)
+);
+
+-- A parameter's settings in the context of a parameter type.
+CREATE TABLE IF NOT EXISTS parameter_type_assignments (
+    parameter_type_id uuid NOT NULL REFERENCES report_parameter_types(id) ON DELETE CASCADE,
+    parameter_id uuid NOT NULL REFERENCES report_parameters(id) ON DELETE CASCADE,
+    position serial,
+    is_required boolean NOT NULL DEFAULT false,
+    allow_multi_select boolean NOT NULL DEFAULT false,
+    display_name text,
+    default_value text,
+    width_pixels integer,
+    render_hint integer NOT NULL DEFAULT 0,
+    disable_parameter integer NOT NULL DEFAULT 0,
+    PRIMARY KEY (parameter_type_id, parameter_id)
+);
