@@ -208,3 +208,38 @@ CREATE TABLE IF NOT EXISTS parameter_type_assignments (
     disable_parameter integer NOT NULL DEFAULT 0,
     PRIMARY KEY (parameter_type_id, parameter_id)
 );
+
+-- Target groups and the rules that assign users to them: a rule's query is a tree of groups
+-- (AND/OR) holding conditions on user attributes.
+CREATE TABLE IF NOT EXISTS target_groups (
+    id uuid PRIMARY KEY,
+    mandator_id uuid NOT NULL,
+    name text NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS assignment_rules (
+    id uuid PRIMARY KEY,
+    mandator_id uuid NOT NULL,
+    title text NOT NULL,
+    target_group_id uuid,
+    modified timestamp NOT NULL DEFAULT LOCALTIMESTAMP,
+    modified_by integer
+);
+
+CREATE TABLE IF NOT EXISTS assignment_rule_groups (
+    id uuid PRIMARY KEY,
+    rule_id uuid NOT NULL REFERENCES assignment_rules(id) ON DELETE CASCADE,
+    parent_id uuid,
+    operator integer NOT NULL DEFAULT 0,
+    position integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE IF NOT EXISTS assignment_rule_conditions (
+    id uuid PRIMARY KEY,
+    group_id uuid NOT NULL REFERENCES assignment_rule_groups(id) ON DELETE CASCADE,
+    field_name text NOT NULL,
+    field_type integer NOT NULL,
+    comparison text NOT NULL,
+    value text,
+    position integer NOT NULL DEFAULT 0
+);

@@ -27,6 +27,14 @@ namespace Veldabex.BizObjects.Model.AdminTool.ContentManagement
         public QueryOperator Operator { get; set; }
         public List<UserCondition> Conditions { get; } = new List<UserCondition>();
         public List<QueryTree> Children { get; } = new List<QueryTree>();
+
+        public QueryTree Copy()
+        {
+            QueryTree copy = new QueryTree { Operator = Operator };
+            Conditions.ForEach(c => copy.Conditions.Add(new UserCondition { FieldName = c.FieldName, FieldType = c.FieldType, Comparison = c.Comparison, Value = c.Value }));
+            Children.ForEach(c => copy.Children.Add(c.Copy()));
+            return copy;
+        }
     }
 
     /// <summary>One test of a user attribute.</summary>
