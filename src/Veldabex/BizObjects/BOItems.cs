@@ -11,6 +11,10 @@ namespace Veldabex.BizObjects
             Document = 3
         }
 
-        public static ItemType ParseItemType(string value) { throw new NotImplementedException(); }
+        /// <summary>The item type of that name (or number).</summary>
+        public static ItemType ParseItemType(string value)
+        {
+            return (ItemType)Enum.Parse(typeof(ItemType), value, true);
+        }
     }
 }

@@ -243,3 +243,38 @@ CREATE TABLE IF NOT EXISTS assignment_rule_conditions (
     value text,
     position integer NOT NULL DEFAULT 0
 );
+
+-- Education times of learners, their exports to exchanges (with acknowledgements) and the
+-- pre-calculated education time of a learner in a qualification.
+CREATE TABLE IF NOT EXISTS education_times (
+    id uuid PRIMARY KEY,
+    user_id integer NOT NULL,
+    item_id uuid NOT NULL,
+    title text NOT NULL,
+    item_type text NOT NULL,
+    is_external boolean NOT NULL DEFAULT false,
+    is_visible boolean NOT NULL DEFAULT true,
+    education_time integer NOT NULL DEFAULT 0,
+    start_date timestamp,
+    end_date timestamp,
+    created timestamp NOT NULL DEFAULT LOCALTIMESTAMP
+);
+
+CREATE TABLE IF NOT EXISTS education_time_exports (
+    id uuid PRIMARY KEY,
+    education_time_id uuid NOT NULL REFERENCES education_times(id) ON DELETE CASCADE,
+    qualification_id uuid NOT NULL,
+    exchanger_code_key text NOT NULL,
+    created timestamp,
+    created_by text,
+    acknowledgement_date timestamp,
+    acknowledgement_by text,
+    acknowledgement_info text
+);
+
+CREATE TABLE IF NOT EXISTS qualification_precalculated_times (
+    user_id integer NOT NULL,
+    qualification_id uuid NOT NULL,
+    education_time integer NOT NULL,
+    PRIMARY KEY (user_id, qualification_id)
+);
