@@ -278,3 +278,11 @@ CREATE TABLE IF NOT EXISTS qualification_precalculated_times (
     education_time integer NOT NULL,
     PRIMARY KEY (user_id, qualification_id)
 );
+
+-- Print templates (Liquid markup producing HTML) by mandator and code name.
+CREATE TABLE IF NOT EXISTS print_templates (
+    mandator_id uuid NOT NULL,
+    code_name text NOT NULL,
+    template text NOT NULL,
+    PRIMARY KEY (mandator_id, code_name)
+);
