@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using System.Web;
 
 namespace VIWIS.Utils
 {
@@ -11,11 +10,6 @@ namespace VIWIS.Utils
         public static string SafeFileNameString(string name, char replacement)
         {
             return Regex.Replace(name, "[^A-Za-z0-9._-]", replacement.ToString());
-        }
-
-        public static string UrlEncode(string text)
-        {
-            return HttpUtility.UrlEncode(text);
         }
     }
 }
