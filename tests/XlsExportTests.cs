@@ -143,6 +143,10 @@ namespace Veldabex.Export.Tests
             table.Columns.Add("isCancelled", typeof(bool));
             table.Rows.Add("Safety", "Academy", "Smith", "Room 1", "5", "#FF0000", new DateTime(2027, 3, 2, 9, 0, 0), new DateTime(2027, 3, 3, 17, 0, 0), false);
             table.Rows.Add("Old course", "", "", "", "0", "", new DateTime(2027, 3, 4, 10, 0, 0), new DateTime(2027, 3, 4, 12, 0, 0), true);
+            table.Rows.Add("Fair", "", "", "", "", "", new DateTime(2027, 3, 6, 9, 0, 0), new DateTime(2027, 3, 16, 17, 0, 0), false);
+            table.Rows.Add("Workshop", "", "", "", "", "", new DateTime(2027, 3, 8, 10, 0, 0), new DateTime(2027, 3, 10, 9, 30, 0), false);
+            table.Rows.Add("Evening", "", "", "", "", "", new DateTime(2027, 3, 11, 18, 0, 0), new DateTime(2027, 3, 12), false);
+            table.Rows.Add("Brunch", "", "", "", "", "", new DateTime(2027, 3, 14, 10, 0, 0), new DateTime(2027, 3, 14, 12, 0, 0), false);
             return table;
         }
 
@@ -161,13 +165,19 @@ namespace Veldabex.Export.Tests
             {
                 HttpContext.Current = null;
             }
-            Assert.StartsWith("attachment; filename=Training calendar_03-01-2027_", request.Headers["Content-Disposition"]);
+            Assert.Matches("^attachment; filename=Training calendar_03-0[18]-2027_", request.Headers["Content-Disposition"]);
             return FileReaders.Workbook(request.Body.ToArray());
         }
 
         private static string FillColor(ISheet sheet, int row, int col)
         {
             return BitConverter.ToString(((NPOI.XSSF.UserModel.XSSFColor)sheet.GetRow(row - 1).GetCell(col - 1).CellStyle.FillForegroundColorColor).RGB);
+        }
+
+        /// <summary>The 1-based columns of the cells holding the text, row by row.</summary>
+        private static int[] Days(ISheet sheet, string text)
+        {
+            return Enumerable.Range(1, sheet.LastRowNum + 1).SelectMany(row => Enumerable.Range(1, 8).Where(col => sheet.Cell(row, col) == text)).ToArray();
         }
 
         [Fact]
@@ -190,10 +200,21 @@ namespace Veldabex.Export.Tests
             Assert.Equal("87-CE-EB", FillColor(sheet, 3, 4));
             Assert.Null(sheet.Cell(3, 1));
 
+            sheet = ExportCalendar((int)ViewType.WeekView, new DateTime(2027, 3, 8), new DateTime(2027, 3, 14, 23, 59, 0)).GetSheetAt(0);
+            Assert.Equal("KW 10, 2027", sheet.SheetName);
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6, 7 }, Days(sheet, "Fair"));
+            Assert.Equal(new[] { 1, 2, 3 }, Days(sheet, "Workshop"));
+            Assert.Equal(new[] { 4 }, Days(sheet, "Evening"));
+
             sheet = ExportCalendar((int)ViewType.MonthView, new DateTime(2027, 3, 1), new DateTime(2027, 4, 4)).GetSheetAt(0);
             Assert.Equal(new[] { "KW", "Monday", "1", "2", "Safety" }, new[] { sheet.Cell(1, 1), sheet.Cell(1, 2), sheet.Cell(2, 2), sheet.Cell(2, 3), sheet.Cell(3, 3) });
             Assert.Equal("Safety", sheet.Cell(3, 4));
             Assert.Equal("Old course", sheet.Cell(3, 5));
+            int week = Enumerable.Range(1, sheet.LastRowNum + 1).First(row => sheet.Cell(row, 2) == "8");
+            Assert.Equal("10", sheet.Cell(week, 1));
+            Assert.Equal(new[] { 8 }, Days(sheet, "Brunch"));
+            Assert.Equal(new[] { 2, 3, 4 }, Days(sheet, "Workshop"));
+            Assert.Equal(new[] { 5 }, Days(sheet, "Evening"));
         }
 
         [Fact]

@@ -109,7 +109,7 @@ namespace Veldabex.Export
                 // Sunday is mapped to 7 so that weeks run from Monday to Sunday.
                 var dayOfWeek = (int)startdate.DayOfWeek == 0 ? 7 : (int)startdate.DayOfWeek;
                 var startOfTheWeek = startdate.AddDays(-dayOfWeek + 1);
-                var eventsForExport = SelectEventsForExport(startOfTheWeek, startOfTheWeek.AddDays(6));
+                var eventsForExport = SelectEventsForExport(startOfTheWeek, startOfTheWeek.AddDays(7).AddTicks(-1));
                 for (int i = 0; i < eventsForExport.Count; i++)
                 {
                     ExportTrainingEventForCurrentWeekInMonth(eventsForExport[i], startOfTheWeek);
@@ -130,7 +130,6 @@ namespace Veldabex.Export
 
         private void AddRowWithDates(DateTime start, bool isFirstWeek)
         {
-            var dateTimeFormat = new DateTimeFormatInfo();
             int startrow = 2;
             var dayOfWeek = (int)start.DayOfWeek == 0 ? 7 : (int)start.DayOfWeek;
             var startOfTheWeek = start.AddDays(-dayOfWeek + 1);
@@ -139,7 +138,7 @@ namespace Veldabex.Export
                 AddAnEmptyRowIfNeeded();
                 startrow = nextEmptyCellsInColumns.Max();
             }
-            _xlsFile.SetCellValue(startrow, 1, _cal.GetWeekOfYear(startOfTheWeek, dateTimeFormat.CalendarWeekRule, dateTimeFormat.FirstDayOfWeek).ToString());
+            _xlsFile.SetCellValue(startrow, 1, _cal.GetWeekOfYear(startOfTheWeek, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday).ToString());
             for (int i = 0; i < 7; i++)
             {
                 // In the first week, days before the 1st of the month are left blank.
@@ -234,13 +233,13 @@ namespace Veldabex.Export
             {
                 endEvent = endEvent.AddDays(-1);
             }
-            // The event is clipped to the shown week, so that no column outside it is written.
-            endEvent = endEvent < _dateStart.AddDays(7) ? endEvent : _dateStart.AddDays(7);
+            // The event is clipped to the shown week's Sunday, so that no column outside it is written.
+            endEvent = endEvent < _dateStart.AddDays(6) ? endEvent : _dateStart.AddDays(6);
 
             FlexCel.Core.TFlxFormat format = PrepareFormat(eventData);
             List<string> content = CreateEventCells(eventData);
             bool isCancelled = CommonHelper.GetBool(eventData["isCancelled"], false);
-            for (; startEvent <= endEvent; startEvent = startEvent.AddDays(1))
+            for (; startEvent.Date <= endEvent.Date; startEvent = startEvent.AddDays(1))
             {
                 ExportEventCells(startEvent, content, format, isCancelled);
             }
@@ -267,7 +266,7 @@ namespace Veldabex.Export
             bool isCancelled = CommonHelper.GetBool(eventData["isCancelled"], false);
             // Days are written until the event ends, the week ends or the month range ends,
             // whichever comes first.
-            for (; startEvent <= endEvent && startEvent <= weekEnd && startEvent <= _dateEnd; startEvent = startEvent.AddDays(1))
+            for (; startEvent.Date <= endEvent.Date && startEvent.Date <= weekEnd.Date && startEvent <= _dateEnd; startEvent = startEvent.AddDays(1))
             {
                 ExportEventCells(startEvent, content, format, isCancelled);
             }
