@@ -38,7 +38,7 @@ namespace Veldabex.Export.Tests
                 table.Rows.Add(row);
             }
             panel.Controls.Add(table);
-            var bold = new Label { Text = "Total &amp; <b>more</b>" };
+            var bold = new Label { Text = "Total &lt;2&gt; &amp; <b>more</b>" };
             bold.Font.Bold = true;
             panel.Controls.Add(bold);
             panel.Controls.Add(new CheckBox { Checked = true });
@@ -75,7 +75,7 @@ namespace Veldabex.Export.Tests
             Assert.Equal("A2:C2", sheet.GetMergedRegion(0).FormatAsString());
             Assert.Equal(new[] { "Name", "city", "Müller", "Köln", "Smith \"Jr\"" }, new[] { sheet.Cell(4, 1), sheet.Cell(4, 2), sheet.Cell(5, 1), sheet.Cell(5, 2), sheet.Cell(6, 1) });
             Assert.Equal(NPOI.SS.UserModel.BorderStyle.Thin, sheet.GetRow(5).GetCell(1).CellStyle.BorderBottom);
-            Assert.Equal(new[] { "Course", "Seats", "Basics", "12", "Total & more", "x", "Note", null },
+            Assert.Equal(new[] { "Course", "Seats", "Basics", "12", "Total <2> & more", "x", "Note", null },
                 new[] { sheet.Cell(8, 1), sheet.Cell(8, 2), sheet.Cell(9, 1), sheet.Cell(9, 2), sheet.Cell(10, 1), sheet.Cell(11, 1), sheet.Cell(12, 1), sheet.Cell(13, 1) });
             Assert.True(sheet.GetRow(9).GetCell(0).CellStyle.GetFont(book).IsBold);
             Assert.True(sheet.GetRow(11).GetCell(0).CellStyle.GetFont(book).IsItalic);

@@ -960,11 +960,11 @@ namespace Veldabex.Export
                 text = (((CheckBox)control).Checked) ? "x" : "-";
             }
 
-            // translate HtmlEncoding in text
-            text = HttpUtility.HtmlDecode(text);
-
             // strip off all html-tags
             text = HtmlStringTools.StripHTML(text, HtmlStringTools.EStripType.eStripHTML_Tag);
+
+            // translate HtmlEncoding in text, after the tags are gone, so encoded brackets stay text
+            text = HttpUtility.HtmlDecode(text);
             xlsFile.SetCellValue(row, col, text);
 
             if (format == null)
