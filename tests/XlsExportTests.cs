@@ -224,14 +224,15 @@ namespace Veldabex.Export.Tests
                 "Training list", "Date: 01.03.2027\nTrainer: Smith", "Signed", "participants", ExporterTests.Participants());
             Assert.Equal("participants.xlsx", excel.FileName);
             ISheet sheet = FileReaders.Workbook(excel.DataStream.ToArray()).GetSheetAt(0);
-            Assert.Equal(new[] { "Signed", "Training list", "Date: 01.03.2027", "Trainer: Smith", "Name", "Müller" },
-                new[] { sheet.Cell(1, 1), sheet.Cell(3, 1), sheet.Cell(4, 1), sheet.Cell(5, 1), sheet.Cell(7, 1), sheet.Cell(8, 1) });
+            Assert.Equal(new[] { "Training list", "Date: 01.03.2027", "Trainer: Smith", "Name", "Müller", "Smith \"Jr\"", "Signed" },
+                new[] { sheet.Cell(1, 1), sheet.Cell(2, 1), sheet.Cell(3, 1), sheet.Cell(5, 1), sheet.Cell(6, 1), sheet.Cell(7, 1), sheet.Cell(9, 1) });
 
             var pdf = ParticipantListExportHelper.GetExporterForMandator(BOMandator.GetMandator(TestData.CreateMandator(ExportFormat.ExcelPdf)),
-                "Training list", "Date: 01.03.2027", null, "participants", ExporterTests.Participants());
+                "Training list", "Date: 01.03.2027", "Signed", "participants", ExporterTests.Participants());
             Assert.Equal("participants.pdf", pdf.FileName);
             string text = FileReaders.PdfText(pdf.DataStream.ToArray());
-            Assert.Contains("Training list", text);
+            Assert.StartsWith("Training list", text);
+            Assert.EndsWith("Signed", text);
             Assert.Contains("Smith \"Jr\"  Bonn", text);
             Assert.True(FileReaders.PdfIsLandscape(pdf.DataStream.ToArray()));
 

@@ -110,8 +110,20 @@ namespace Export.ParticipantList
                 }
             }
 
-            // The footer table is added before the header table, so it takes the earlier position
-            // in the data set.
+            exportingDataSet.Tables.Add(headerTable);
+
+            // This moves the caller's table out of its own data set, so afterwards the caller no
+            // longer finds it there.
+            SetNiceFormat(participants, true);
+
+            // Remove the table from it's original data set, so that it can be added to this one.
+            if (participants.DataSet != null)
+                participants.DataSet.Tables.Remove(participants);
+            // A DataTable can belong to only one DataSet, so the Add would throw if the table had
+            // not been removed first.
+            exportingDataSet.Tables.Add(participants);
+
+            // The footer table is added last, so it follows the participants, as in the CSV list.
             if (!string.IsNullOrEmpty(footer))
             {
                 // Clone copies the "text" column and the extended properties without the heading
@@ -130,19 +142,6 @@ namespace Export.ParticipantList
 
                 exportingDataSet.Tables.Add(footerTable);
             }
-
-            exportingDataSet.Tables.Add(headerTable);
-
-            // This moves the caller's table out of its own data set, so afterwards the caller no
-            // longer finds it there.
-            SetNiceFormat(participants, true);
-
-            // Remove the table from it's original data set, so that it can be added to this one.
-            if (participants.DataSet != null)
-                participants.DataSet.Tables.Remove(participants);
-            // A DataTable can belong to only one DataSet, so the Add would throw if the table had
-            // not been removed first.
-            exportingDataSet.Tables.Add(participants);
 
             return exportingDataSet;
         }
