@@ -110,7 +110,7 @@ namespace Veldabex.Export.Tests
 
             var pdf = new PDFFileHandler { ResultFormat = ResultFormat.FORM };
             pdf.LoadData(Report(), new MemoryStream());
-            Assert.Contains("Name: | Mueller", FileReaders.PdfText(pdf.AbcPdf.PdfDoc.GetData()));
+            Assert.Contains("Name: | Mueller\ncity: | Koeln\n", FileReaders.PdfText(pdf.AbcPdf.PdfDoc.GetData()));
             pdf = new PDFFileHandler { ResultFormat = ResultFormat.NONE };
             pdf.LoadData(ExporterTests.Participants(), new MemoryStream());
             Assert.Contains("Report defines that no result is returned!", FileReaders.PdfText(pdf.AbcPdf.PdfDoc.GetData()));

@@ -25,7 +25,9 @@ namespace Veldabex.Export.Tests
         {
             using (var document = PdfDocument.Open(data))
             {
-                return string.Join("\n", document.GetPages().Select(p => p.Text));
+                // One line of text per baseline, top to bottom.
+                return string.Join("\n", document.GetPages().SelectMany(p => p.Letters.GroupBy(l => l.StartBaseLine.Y)
+                    .OrderByDescending(line => line.Key).Select(line => string.Concat(line.Select(l => l.Value)))));
             }
         }
 

@@ -322,6 +322,7 @@ namespace Veldabex.Export
         public void WriteKeyValuePair(string key, string val)
         {
             this.AbcPdf.PdfDoc.AddText(key + SEPARATOR + val);
+            this.WriteLine();
         }
 
         /// <summary>
