@@ -90,7 +90,7 @@ namespace Veldabex.Export.Tests
             Assert.Equal("2:00", Row(rows, "Nominal education time")[1]);
             Assert.Equal(new[] { "Green", "Yellow" }, rows.Where(r => r[0] == "Status").Select(r => r[1]));
             Assert.Equal(new[] { "01.01.2026", "31.12.2026" }, new[] { Row(rows, "Start of period")[1], Row(rows, "End of period")[1] });
-            Assert.Equal("5:00", Row(rows, "Education time calculated on 30.06.2026 12:00")[1]);
+            Assert.Equal(new[] { "5:00", "" }, rows.Where(r => r[0] == "Education time calculated on 30.06.2026 12:00").Select(r => r[1]));
 
             Assert.Equal(new[] { "Title", "Type", "Start date", "End date", "Education time", "Exported", "Acknowledged" }, Row(rows, "Title"));
             int header = rows.IndexOf(Row(rows, "Title"));

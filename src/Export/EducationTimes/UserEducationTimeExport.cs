@@ -352,11 +352,10 @@ namespace Export.EducationTimes
                 // keyValuePairPrecalculated
                 keyValuePair = null;
                 keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.EducationTimePreCalculatedValue);
-                // Only quota users get a pre-calculated value; for others it keeps whatever was
-                // set before.
-                if (keyValuePair != null && value.HasQuota)
+                // Only quota users get a pre-calculated value; for others it is empty.
+                if (keyValuePair != null)
                 {
-                    keyValuePair.Value = table.Rows[0]["actualTimePrecalculated"] != DBNull.Value ? CommonHelper.GetDurationString(table.Rows[0]["actualTimePrecalculated"], true) : string.Empty;
+                    keyValuePair.Value = value.HasQuota && table.Rows[0]["actualTimePrecalculated"] != DBNull.Value ? CommonHelper.GetDurationString(table.Rows[0]["actualTimePrecalculated"], true) : string.Empty;
                 }
             }
         }
