@@ -81,10 +81,12 @@ namespace Veldabex.Export.Tests
 
         private class XlsSheet
         {
+            public string TitleForLearners = "Safety for everyone";
             public string Trainer1 = "Smith, John";
             public string Start = "01.03.2027 09:00";
             public string End = "01.03.2027 17:00";
             public string LearningType = "SEMINAR";
+            public string LearningContent = "Work safety";
             public double EducationUnits = 4;
         }
 
@@ -93,8 +95,8 @@ namespace Veldabex.Export.Tests
             var workbook = new XSSFWorkbook();
             workbook.CreateSheet("Notes");
             var sheet = workbook.CreateSheet("Import");
-            object[] cells = { "Safety day", "Safety for everyone", values.Trainer1, "N.N.", "unused", "Room 1", values.Start, values.End, "8",
-                               values.EducationUnits, values.LearningType, "Work safety", "ja", "nein" };
+            object[] cells = { "Safety day", values.TitleForLearners, values.Trainer1, "N.N.", "unused", "Room 1", values.Start, values.End, "8",
+                               values.EducationUnits, values.LearningType, values.LearningContent, "ja", "nein" };
             for (int i = 0; i < cells.Length; i++)
             {
                 var row = sheet.CreateRow(i);
@@ -138,12 +140,19 @@ namespace Veldabex.Export.Tests
                 .Rows.Cast<DataRow>().Select(r => (Guid)r["trainer_id"]).OrderBy(g => g));
             Assert.Equal(file, (Guid)BOFiles.SelectFiles(user.MandantId, BOFiles.FileClasses.TrainingXls, ev["id"].ToString(), false).Rows[0]["id"]);
             Assert.False(import.ExportToStream(new string[0], new StreamWriter(new MemoryStream())));
+
+            // A second sheet of the same import starts from an empty event, not from the first one.
+            Database.ExecuteNonQuery("UPDATE trainings SET education_time = 0 WHERE id = @p0", title);
+            Assert.True(import.ImportFromFile(UploadImportSheet(user, new XlsSheet { TitleForLearners = "0", LearningType = "0", LearningContent = "0", EducationUnits = 0 })), import.LastErrorMessage);
+            ev = Database.SelectRow("SELECT * FROM training_events WHERE training_id = @p0 AND id <> @p1", title, ev["id"]);
+            Assert.Equal(new object[] { DBNull.Value, DBNull.Value, DBNull.Value }, new[] { ev["title_for_learners"], ev["learning_type_id"], ev["learning_content"] });
         }
 
         [Theory]
         [InlineData("end", "The end date must not be before the start date.")]
         [InlineData("trainer", "No trainer named Jane Doe was found.")]
         [InlineData("learningType", "Please select a valid learning type.")]
+        [InlineData("learningContent", "Please select a valid learning content.")]
         public void XlsImport_RejectsInvalidSheets(string fault, string message)
         {
             Guid title, smith, nn;
@@ -152,6 +161,7 @@ namespace Veldabex.Export.Tests
             if (fault == "end") values.End = "28.02.2027 17:00";
             if (fault == "trainer") values.Trainer1 = "Doe, Jane";
             if (fault == "learningType") values.LearningType = "WEBINAR";
+            if (fault == "learningContent") values.LearningContent = "Brandschutz allgemein";
 
             var import = new TrainingXLSImport(user.MandantId, user) { TrainingTitleId = title };
             Assert.False(import.ImportFromFile(UploadImportSheet(user, values)));

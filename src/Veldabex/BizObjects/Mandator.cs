@@ -16,10 +16,20 @@ namespace Veldabex.BizObjects
         /// <summary>The mandator's learning types by id.</summary>
         public Dictionary<int, LearningType> LearningTypeMapping { get; internal set; } = new Dictionary<int, LearningType>();
 
-        /// <summary>Display text of a learning content to its content key.</summary>
-        public Dictionary<string, string> ReverseLearningContentMapping { get; internal set; } = new Dictionary<string, string>();
+        /// <summary>Display text of a learning content to its content key; null for an unknown text.</summary>
+        public LookupDictionary ReverseLearningContentMapping { get; internal set; } = new LookupDictionary();
 
         public Settings VeldabexSettings { get; internal set; } = new Settings();
+
+        /// <summary>A dictionary whose indexer gives null for a key it does not hold.</summary>
+        public class LookupDictionary : Dictionary<string, string>
+        {
+            public new string this[string key]
+            {
+                get { string value; return TryGetValue(key, out value) ? value : null; }
+                set { base[key] = value; }
+            }
+        }
 
         public class LearningType
         {

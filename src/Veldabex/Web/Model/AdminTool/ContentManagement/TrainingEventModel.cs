@@ -32,7 +32,8 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
         public bool ShowInAppointmentsCalendar { get; set; }
 
         /// <summary>
-        /// Starts a new event of the training title: its title and education time come from the title.
+        /// Starts a new event of the training title: its title and education time come from the title,
+        /// and nothing is left over from an event started before.
         /// </summary>
         public void InitializeCreation(Guid trainingTitleId, Mandator mandator)
         {
@@ -47,6 +48,11 @@ namespace Veldabex.Web.Model.AdminTool.ContentManagement
             Title = title["title"].ToString();
             EducationTimeFromTitle = (int)title["education_time"];
             Trainers.Clear();
+            TitleForLearners = Location = CourseUnits = LearningContent = null;
+            StartDate = EndDate = null;
+            EducationTime = 0;
+            LearningTypeId = null;
+            InheritEducationTime = IsPublished = ShowInAppointmentsCalendar = false;
         }
 
         /// <summary>
