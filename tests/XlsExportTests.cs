@@ -147,6 +147,7 @@ namespace Veldabex.Export.Tests
             table.Rows.Add("Workshop", "", "", "", "", "", new DateTime(2027, 3, 8, 10, 0, 0), new DateTime(2027, 3, 10, 9, 30, 0), false);
             table.Rows.Add("Evening", "", "", "", "", "", new DateTime(2027, 3, 11, 18, 0, 0), new DateTime(2027, 3, 12), false);
             table.Rows.Add("Brunch", "", "", "", "", "", new DateTime(2027, 3, 14, 10, 0, 0), new DateTime(2027, 3, 14, 12, 0, 0), false);
+            table.Rows.Add("Ganztagskurs", "", "", "", "", "", new DateTime(2027, 3, 31), new DateTime(2027, 4, 2), false);
             return table;
         }
 
@@ -215,6 +216,7 @@ namespace Veldabex.Export.Tests
             Assert.Equal(new[] { 8 }, Days(sheet, "Brunch"));
             Assert.Equal(new[] { 2, 3, 4 }, Days(sheet, "Workshop"));
             Assert.Equal(new[] { 5 }, Days(sheet, "Evening"));
+            Assert.Equal(new[] { 4 }, Days(sheet, "Ganztagskurs"));
         }
 
         [Fact]

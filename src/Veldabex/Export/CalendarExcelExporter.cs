@@ -265,8 +265,8 @@ namespace Veldabex.Export
             List<string> content = CreateEventCells(eventData);
             bool isCancelled = CommonHelper.GetBool(eventData["isCancelled"], false);
             // Days are written until the event ends, the week ends or the month range ends,
-            // whichever comes first.
-            for (; startEvent.Date <= endEvent.Date && startEvent.Date <= weekEnd.Date && startEvent <= _dateEnd; startEvent = startEvent.AddDays(1))
+            // whichever comes first; _dateEnd, the 1st of the next month, is not written.
+            for (; startEvent.Date <= endEvent.Date && startEvent.Date <= weekEnd.Date && startEvent < _dateEnd; startEvent = startEvent.AddDays(1))
             {
                 ExportEventCells(startEvent, content, format, isCancelled);
             }
