@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -126,12 +127,17 @@ namespace Veldabex.Export.Tests
         public void Import_CreatesUpdatesAndDeletes()
         {
             var set = new ReportSet();
-            XDocument doc = set.Export(ReportImportExport.ExportMode.Reports, set.R1);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI"); // time separator "."
+            XDocument doc;
+            try { doc = set.Export(ReportImportExport.ExportMode.Reports, set.R1); }
+            finally { CultureInfo.CurrentCulture = culture; }
             set.DeleteAll();
 
             ReportImportExport import = Import(set.User, doc);
             Assert.Equal("", import.LastErrorMessage);
             Assert.Equal("Participants", BOReports.SelectReport(set.R1)["name"]);
+            Assert.Equal(new DateTime(2027, 1, 4, 8, 30, 0), BOReports.SelectReport(set.R1)["created"]);
             Assert.NotNull(BOReports.SelectReport(set.R2));
             Assert.Equal(new[] { "Start date:2027-01-01:DatePicker", "Trainer:all:DropDown" },
                 ReportParameter.GetParameters(set.R1).Select(p => p.Name + ":" + p.Value + ":" + p.RenderHint));
@@ -152,8 +158,10 @@ namespace Veldabex.Export.Tests
             Assert.Contains("1 reports deleted, 0 parameters deleted, 0 parameter types deleted", import.LogMessage);
 
             r2.SetAttributeValue("delete", null);
+            doc.Root.Element("ParameterTypes").Descendants("Parameter").Single().SetAttributeValue("disableParameter", null);
             AppUser other = TestData.CreateUser();
-            Import(other, doc, true);
+            Assert.Equal("", Import(other, doc, true).LastErrorMessage);
+            Assert.Equal(ReportParameter.DisableParameterSetting.Never, ReportParameter.GetParameterType(set.T2).Parameters.Single().DisableParameter);
             Assert.Equal(other.MandantId, BOReports.SelectReport(set.R2)["mandator_id"]);
             Assert.Equal(other.MandantId, ReportParameter.GetParameterType(set.T2).MandatorId);
             Assert.Equal(other.MandantId, ReportParameter.GetParameter(set.P1).MandatorId);

@@ -85,14 +85,14 @@ namespace Veldabex.Export
             try
             {
                 System.Net.Mime.ContentType contType = Exporter.DetermineContentType(fileName);
-                FileStream fs = File.OpenRead(fileName);
-                byte[] fileContent = new byte[fs.Length];
-                // The read is cast to Int32, so a file of 2 GB or more cannot be read whole.
-                fs.Read(fileContent, 0, (Int32)fs.Length);
+                using (FileStream fs = File.OpenRead(fileName))
+                {
+                    byte[] fileContent = new byte[fs.Length];
+                    // The read is cast to Int32, so a file of 2 GB or more cannot be read whole.
+                    fs.Read(fileContent, 0, (Int32)fs.Length);
 
-                fileId = BOFiles.UploadNewFile(_mandatorId, fileName, fileName, "TestImported File", contType.ToString(), _fileClass, fileContent, null, _user.UserId);
-
-                fs.Close();
+                    fileId = BOFiles.UploadNewFile(_mandatorId, fileName, fileName, "TestImported File", contType.ToString(), _fileClass, fileContent, null, _user.UserId);
+                }
             }
             catch (Exception ex)
             {

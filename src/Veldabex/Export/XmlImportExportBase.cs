@@ -183,16 +183,15 @@ namespace Veldabex.Export {
 
 
         /// <summary>
-        /// The reader must be on an element. GetAttribute returns null when the attribute is
-        /// missing but other attributes exist, so the default is kept only when the element has no
-        /// attributes at all.
+        /// The reader must be on an element. Without an appversion attribute the default import
+        /// version is returned.
         /// </summary>
         protected virtual string ReadApplicationVersion(XmlReader reader) {
             string applicationVersion = XMLATTR_VELDABEX_DEFAUL_IMPORT_APPVERSION;
 
             if (reader != null && reader.AttributeCount > 0) {
                 try {
-                    applicationVersion = reader.GetAttribute(XMLATTR_VELDABEX_APPVERSION_NAME);
+                    applicationVersion = reader.GetAttribute(XMLATTR_VELDABEX_APPVERSION_NAME) ?? XMLATTR_VELDABEX_DEFAUL_IMPORT_APPVERSION;
                 }
                 catch { }
             }

@@ -155,7 +155,7 @@ namespace Veldabex.Export.Reports
             {
                 if (value is DateTime)
                 {
-                    elem.SetAttribute(attributeName, ((DateTime)value).ToString(onlyDate ? DATE_FORMAT_DATE : DATE_FORMAT_DATETIME_LONG));
+                    elem.SetAttribute(attributeName, ((DateTime)value).ToString(onlyDate ? DATE_FORMAT_DATE : DATE_FORMAT_DATETIME_LONG, CultureInfo.InvariantCulture));
                     return;
                 }
                 elem.SetAttribute(attributeName, value.ToString());
@@ -831,7 +831,7 @@ namespace Veldabex.Export.Reports
                 BOReports.AssignParameterToParameterType(parameterTypeID.Value, parameterObject, null, isRequired);
 
                 ReportParameter.DisableParameterSetting? disableParameter =
-                    ReportParameter.ParseDisableParameterSetting(parameter.Attributes[XML_ATT_DISABLE_PARAMETER].Value);
+                    ReportParameter.ParseDisableParameterSetting(GetOptionalAttribute(parameter, XML_ATT_DISABLE_PARAMETER));
 
                 BOReports.UpdateReportParameterForParameterType(parameterID, parameterObject.MandatorId, parameterObject.IsSystemParameter,
                                                                 parameterObject.ParameterName, parameterObject.QueryParameterName,

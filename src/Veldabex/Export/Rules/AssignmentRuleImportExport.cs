@@ -78,8 +78,9 @@ namespace Veldabex.Export.Rules
                 {
                     xreader.Read();
 
-                    DataSet ds = new DataSet();
-                    ds.ReadXml(xreader);
+                    // The rule's own tables give the schema; the file's inline schema is ignored.
+                    DataSet ds = BOTargetGroup.GetTargetGroupAssignmentRule(Guid.Empty);
+                    ds.ReadXml(xreader, XmlReadMode.IgnoreSchema);
 
                     var targetGroupModel = new AssignmentRuleModel();
                     targetGroupModel.LoadRuleFromDataSet(ds, null);
@@ -104,8 +105,9 @@ namespace Veldabex.Export.Rules
                 {
                     reader.Read();
 
-                    DataSet ds = new DataSet();
-                    ds.ReadXml(reader);
+                    // The rule's own tables give the schema; the file's inline schema is ignored.
+                    DataSet ds = BOTargetGroup.GetTargetGroupAssignmentRule(Guid.Empty);
+                    ds.ReadXml(reader, XmlReadMode.IgnoreSchema);
 
                     var targetGroupModel = new AssignmentRuleModel();
                     targetGroupModel.LoadRuleFromDataSet(ds, null);

@@ -56,7 +56,7 @@ namespace Veldabex.Export.Trainings
             {
                 if (trainingRow[columnName] is DateTime)
                 {
-                    writer.WriteAttributeString(attributeName, ((DateTime)trainingRow[columnName]).ToString(onlyDate ? DATE_FORMAT_DATE : DATE_FORMAT_DATETIME));
+                    writer.WriteAttributeString(attributeName, ((DateTime)trainingRow[columnName]).ToString(onlyDate ? DATE_FORMAT_DATE : DATE_FORMAT_DATETIME, CultureInfo.InvariantCulture));
                 }
                 else
                 {
