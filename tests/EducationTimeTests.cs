@@ -71,6 +71,7 @@ namespace Veldabex.Export.Tests
                 "acknowledgement_date, acknowledgement_by, acknowledgement_info) VALUES (@p0, @p1, @p2, 'GBW', @p3, 'Admin', @p4, 'Exchange', 'ok')",
                 Guid.NewGuid(), exported, qualification.Id, new DateTime(2026, 9, 5), new DateTime(2026, 9, 6));
             Database.ExecuteNonQuery("INSERT INTO qualification_precalculated_times (user_id, qualification_id, education_time) VALUES (@p0, @p1, 300)", anna.UserId, qualification.Id);
+            Database.ExecuteNonQuery("UPDATE users SET logonname = 'bob' WHERE id = @p0", bob.UserId);
 
             ISheet sheet = Export(qualification, admin, new List<UserExportData>
             {

@@ -17,8 +17,8 @@ namespace Export.EducationTimes
     public partial class UserEducationTimeExport
     {
         /// <summary>
-        /// Next worksheet row to write; the title takes row 2, so the first filter line lands on
-        /// row 3 because ExportFilters pre-increments.
+        /// Next worksheet row to write; the title takes row 2 and leaves row 3 empty, so the first
+        /// filter line lands on row 4 because ExportFilters pre-increments.
         /// </summary>
         private int _printRow = 2;
         /// <summary>
@@ -233,6 +233,7 @@ namespace Export.EducationTimes
             var appUser = AppUser.Get(value.UserId, useInterleafed);
 
             ExportKeyValuePair keyValuePair = null;
+            _userValues.ForEach(a => a.Value = null);
 
             // fullname
             keyValuePair = null;
@@ -247,9 +248,8 @@ namespace Export.EducationTimes
             keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.Username);
             if (keyValuePair != null)
             {
-                // Assumes a DOMAIN\name logon; a name without a backslash throws
-                // IndexOutOfRangeException here.
-                keyValuePair.Value = appUser.LogonName.Split('\\')[1];
+                // The name after the domain of a DOMAIN\name logon, or the whole logon name.
+                keyValuePair.Value = appUser.LogonName.Split('\\').Last();
             }
 
             // regid
@@ -272,8 +272,7 @@ namespace Export.EducationTimes
             // StartDate and EndDate must be set for every exported user; .Value throws
             // InvalidOperationException otherwise.
             var table = BOQualifications.GetUserQualificationDetails(value.UserId, _qualification.Id, value.StartDate.Value, value.EndDate.Value);
-            // With no qualification details row, the time, date and status values stay as left by
-            // the previous user.
+            // With no qualification details row, the time, date and status values stay empty.
             if (table.Rows.Count > 0)
             {
                 // Only an explicit true selects the transition-year total; null and false both use
