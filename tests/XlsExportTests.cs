@@ -130,7 +130,13 @@ namespace Veldabex.Export.Tests
             exporter.RenderControlToExcel(new Label { Text = "Seats" });
             context.Response.Flush();
             Assert.Equal("<span>Seats</span>", Encoding.UTF8.GetString(request.Body.ToArray()));
-            Assert.StartsWith("application/vnd.xlsx", request.Headers["Content-Type"]);
+            Assert.StartsWith("application/vnd.ms-excel", request.Headers["Content-Type"]);
+            Assert.Equal("attachment;filename=FileName.xls", request.Headers["content-disposition"]);
+
+            exporter = new ExcelExporter(context, TestData.CreatePage(context));
+            exporter.Writer.Write("Seats;5");
+            exporter.Writer.Flush();
+            Assert.Equal("Seats;5", Encoding.UTF8.GetString(exporter._xlsStream.ToArray()));
         }
 
         private static DataTable CalendarEvents()
@@ -166,7 +172,7 @@ namespace Veldabex.Export.Tests
             {
                 HttpContext.Current = null;
             }
-            Assert.Matches("^attachment; filename=Training calendar_03-0[18]-2027_", request.Headers["Content-Disposition"]);
+            Assert.StartsWith("attachment; filename=Training calendar_" + start.ToString("MM-dd-yyyy") + "_", request.Headers["Content-Disposition"]);
             return FileReaders.Workbook(request.Body.ToArray());
         }
 
@@ -217,6 +223,11 @@ namespace Veldabex.Export.Tests
             Assert.Equal(new[] { 2, 3, 4 }, Days(sheet, "Workshop"));
             Assert.Equal(new[] { 5 }, Days(sheet, "Evening"));
             Assert.Equal(new[] { 4 }, Days(sheet, "Ganztagskurs"));
+
+            // ISO weeks: Monday 29 Dec 2025 starts week 1 of 2026.
+            Assert.Equal("KW 1, 2026", ExportCalendar((int)ViewType.WeekView, new DateTime(2025, 12, 29), new DateTime(2026, 1, 4, 23, 59, 0)).GetSheetAt(0).SheetName);
+            sheet = ExportCalendar((int)ViewType.MonthView, new DateTime(2025, 12, 1), new DateTime(2026, 1, 4)).GetSheetAt(0);
+            Assert.Equal("1", sheet.Cell(Enumerable.Range(1, sheet.LastRowNum + 1).First(row => sheet.Cell(row, 2) == "29"), 1));
         }
 
         [Fact]

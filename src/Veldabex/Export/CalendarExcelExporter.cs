@@ -75,16 +75,19 @@ namespace Veldabex.Export
                 }
                 DownloadFile();
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is System.Threading.ThreadAbortException))
             {
-                // Failures are only logged, and the caller gets no sign that no file was sent.
+                // Failures are logged and passed on to the caller; the thread abort of Response.End is
+                // no failure.
                 log.Error("Export to excel failed.", e);
+                throw;
             }
         }
 
         private void ExportWeekly()
         {
-            _xlsFile.SheetName = $"KW {_cal.GetWeekOfYear(_dateStart, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)}, {_dateStart.Year}";
+            // The ISO week and its year are those of the week's Thursday.
+            _xlsFile.SheetName = $"KW {_cal.GetWeekOfYear(_dateStart.AddDays(3), CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)}, {_dateStart.AddDays(3).Year}";
             FillHeaderForWeeklyExport();
             List<DataRow> events = SelectEventsForExport(_dateStart, _dateEnd);
             for (int i = 0; i < events.Count; i++)
@@ -138,7 +141,7 @@ namespace Veldabex.Export
                 AddAnEmptyRowIfNeeded();
                 startrow = nextEmptyCellsInColumns.Max();
             }
-            _xlsFile.SetCellValue(startrow, 1, _cal.GetWeekOfYear(startOfTheWeek, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday).ToString());
+            _xlsFile.SetCellValue(startrow, 1, _cal.GetWeekOfYear(startOfTheWeek.AddDays(3), CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday).ToString());
             for (int i = 0; i < 7; i++)
             {
                 // In the first week, days before the 1st of the month are left blank.
@@ -366,7 +369,7 @@ namespace Veldabex.Export
             // Slashes and dots from the date formats are turned into dashes. The name then has no
             // path separators and only one dot, before the extension.
             fileName = fileName.Replace("/", "-").Replace(".", "-") + ".xlsx";
-            var contentType = "application/vnd.xlsx";
+            var contentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
             var headerValue = "attachment; filename=" + fileName;
             var excelstream = new MemoryStream();
             _xlsFile.Save(excelstream, FlexCel.Core.TFileFormats.Xlsx);

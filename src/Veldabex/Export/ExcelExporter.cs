@@ -52,10 +52,10 @@ namespace Veldabex.Export
                 if (_writer == null)
                 {
 
-                    // OpenWrite needs _file to be set, and nothing in this class assigns it.
-                    FileStream stream = _file.OpenWrite();
+                    // The writer writes into the buffer that RenderStreamToResponse sends.
+                    if (_xlsStream == null) _xlsStream = new MemoryStream();
                     string encodingName = VeldabexConfiguration.ImportExport.StatsExportEncoding.String;
-                    _writer = new StreamWriter(stream, System.Text.Encoding.GetEncoding(encodingName));
+                    _writer = new StreamWriter(_xlsStream, System.Text.Encoding.GetEncoding(encodingName));
                 }
                 return _writer;
             }
@@ -192,7 +192,7 @@ namespace Veldabex.Export
             // saving it, and every download has the same name.
             _page.Response.AddHeader("content-disposition", "inline;filename=FileName.xlsx");
             _page.Response.Charset = "";
-            _page.Response.ContentType = "application/vnd.xlsx";
+            _page.Response.ContentType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
             _xlsStream.WriteTo(_page.Response.OutputStream);
             _page.Response.Flush();
             _page.Response.End();
@@ -201,14 +201,13 @@ namespace Veldabex.Export
         public void RenderControlToExcel(Control ctrl)
         {
             _page.Response.Clear();
-            _page.Response.AddHeader("content-disposition", "attachment;filename=FileName.xlsx");
+            // The rendered HTML markup is sent as an .xls file, which Excel opens as a sheet.
+            _page.Response.AddHeader("content-disposition", "attachment;filename=FileName.xls");
             _page.Response.Charset = "";
-            _page.Response.ContentType = "application/vnd.xlsx";
+            _page.Response.ContentType = "application/vnd.ms-excel";
             StringWriter swStrinWriter = new StringWriter();
             HtmlTextWriter hwTextWriter = new HtmlTextWriter(swStrinWriter);
             ctrl.RenderControl(hwTextWriter);
-            // The rendered HTML markup is sent under an xlsx content type, so the body is not an
-            // actual xlsx workbook.
             _page.Response.Write(swStrinWriter.ToString());
             _page.Response.End();
         }
@@ -224,9 +223,8 @@ namespace Veldabex.Export
 
             foreach (ReportParameter param in Parameters)
             {
-                // Builds a name=value; list with no URL encoding, so values that contain ;, & or =
-                // change the meaning of the query.
-                paramsString += string.Format("{0}={1};", param.QueryParameterName, param.Value);
+                // Builds a name=value; list; the values are URL-encoded so that they cannot end the query.
+                paramsString += string.Format("{0}={1};", param.QueryParameterName, HttpUtility.UrlEncode(param.Value));
             }
 
             string ext = null;
@@ -267,19 +265,19 @@ namespace Veldabex.Export
                 TFlxFormat fmt = file.GetFormat(0);
                 int tmp = 0;
                 
-                // Only DateTime, float and Int32 keep their type; double, decimal and long are
-                // written as text. DBNull becomes an empty string; a null value throws.
+                // DateTime and numbers keep their type; anything else is written as text. DBNull
+                // becomes an empty string; a null value throws.
                 if (val is DateTime)
                 {
                     fmt.Format = "dd.MM.yyyy";
                     tmp = file.AddFormat(fmt);
                 }
-                else if (val is float)
+                else if (val is float || val is double || val is decimal)
                 {
                     fmt.Format = "0.0";
                     tmp = file.AddFormat(fmt);
                 }
-                else if (val is Int32)
+                else if (val is Int32 || val is long)
                 {
                     fmt.Format = "0";
                     tmp = file.AddFormat(fmt);

@@ -323,15 +323,15 @@ namespace Veldabex.Export
 
         public void WriteLine(string line)
         {
-            // Entities are decoded in the finished line, after quoting, so "&amp;" in a cell is
-            // written as "&".
+            // Entities are decoded, so "&amp;" is written as "&". The column writers decode each
+            // value before quoting it, so a decoded quote is escaped too.
             line = HtmlStringTools.HtmlDecode(line);
             Writer.WriteLine(line);
         }
 
         public void WriteKeyValuePair(string key, string val)
         {
-            this.WriteLine(EncloseWithDoubleQuotes(key) + CSV_SEPARATOR + EncloseWithDoubleQuotes(val));
+            Writer.WriteLine(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(key)) + CSV_SEPARATOR + EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(val)));
         }
 
         public void WriteLine(params string[] columns)
@@ -347,14 +347,14 @@ namespace Veldabex.Export
             String line = null;
             foreach (String val in columns)
             {
-                str.Append(EncloseWithDoubleQuotes(val)).Append(CSV_SEPARATOR);
+                str.Append(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(val))).Append(CSV_SEPARATOR);
             }
 
             line = str.ToString();
             // This drops the separator after the last column; it is safe because at least one
             // column was appended.
             line = line.Substring(0, line.Length - 1);
-            this.WriteLine(line);
+            Writer.WriteLine(line);
         }
 
         public void WriteHtmlTable(HtmlTable table)
@@ -383,8 +383,7 @@ namespace Veldabex.Export
                     catch
                     {
                         // If InnerText throws, the text of a single leading container child is
-                        // used instead. Any other cell is skipped by the outer catch, and that
-                        // shifts the later columns one place to the left.
+                        // used instead. Any other cell is written empty by the outer catch.
                         if (cell.Controls[0] is HtmlContainerControl)
                             innertext = ((HtmlContainerControl)cell.Controls[0]).InnerText;
                         else
@@ -408,27 +407,28 @@ namespace Veldabex.Export
                         // A padding like "16px" loses its last two characters and is turned into
                         // spaces, one per 8 pixels: 16px gives 2 spaces before the quoted cell. A
                         // value not ending in a two-letter unit fails to parse, and the cell is
-                        // dropped.
+                        // written empty.
                         padding = padding.Substring(0, padding.Length - 2);
                         buffer = int.Parse(padding)/8;
                         sb.Append(' ', buffer);
                     }
 
-                    sb.Append(EncloseWithDoubleQuotes(innertext));
+                    sb.Append(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(innertext)));
                     sb.Append(CSV_SEPARATOR);
                 }
                 catch
                 {
+                    sb.Append(CSV_SEPARATOR);
                 }
             }
 
             line = sb.ToString();
-            // A row whose cells were all skipped still writes an empty line.
+            // A row without cells still writes an empty line.
             if (line.Length > 0)
             {
                 line = line.Substring(0, line.Length - 1);
             }
-            this.WriteLine(line);
+            Writer.WriteLine(line);
         }
 
         public void WriteDataTables(List<DataTable> dataTables, int exportColumnNamesPosition)
