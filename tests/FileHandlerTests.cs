@@ -115,6 +115,19 @@ namespace Veldabex.Export.Tests
             pdf.LoadData(ExporterTests.Participants(), new MemoryStream());
             Assert.Contains("Report defines that no result is returned!", FileReaders.PdfText(pdf.AbcPdf.PdfDoc.GetData()));
 
+            // A styled key/value table without rows
+            var empty = new DataSet();
+            empty.Tables.Add("Summary").Columns.Add("Total");
+            var style = empty.Tables.Add("Summary_style");
+            foreach (string column in new[] { "x", "style", "value" }) style.Columns.Add(column);
+            style.Rows.Add("", "", "");
+            style.Rows.Add("", "", "Total: {value_0}");
+            sheet = FileReaders.Workbook(FileHandlerFactory.GetObject(Helper.ExportFormat.EXCEL, empty, ResultFormat.FORM, false).DataStream.ToArray()).GetSheetAt(0);
+            Assert.Equal("Total: No result returned from DB!", sheet.Cell(1, 1));
+            var excelPdf = new ExcelPdfFileHandler { ResultFormat = ResultFormat.FORM };
+            excelPdf.LoadData(empty, new MemoryStream());
+            Assert.Contains("Total: No result returned from DB!", FileReaders.PdfText(excelPdf.DataStream.ToArray()));
+
             IWorkbook book = FileReaders.Workbook(FileHandlerFactory.GetObject(Helper.ExportFormat.EXCEL, Report(), ResultFormat.PlainTable, true).DataStream.ToArray());
             Assert.Equal(3, book.NumberOfSheets);
             Assert.Equal("Course:", book.GetSheetAt(0).Cell(1, 1));

@@ -110,9 +110,8 @@ namespace Veldabex.Export
             get
             {
                 // The writer is created lazily on the first write and bound to whatever stream is
-                // in _dataStream then; calling LoadData again with a new stream keeps writing to
-                // the old one.
-                if (_writer == null)
+                // in _dataStream then; calling LoadData again with a new stream starts a new one.
+                if (_writer == null || _writer.BaseStream != _dataStream)
                 {
                     _writer = new StreamWriter(_dataStream, this._encoding);
                 }
@@ -217,15 +216,15 @@ namespace Veldabex.Export
 
         public void WriteLine(string line)
         {
-            // Every line is HTML-decoded before writing, so entities in cell text become plain
-            // characters, and this also applies to lines already built from quoted columns.
+            // Every line is HTML-decoded before writing, so entities become plain characters. The
+            // column writers decode each value before quoting it, so a decoded quote is escaped too.
             line = HtmlStringTools.HtmlDecode(line);
             Writer.WriteLine(line);
         }
 
         public void WriteKeyValuePair(string key, string val)
         {
-            this.WriteLine(this.EncloseWithDoubleQuotes(key) + CSV_SEPARATOR + this.EncloseWithDoubleQuotes(val));
+            Writer.WriteLine(this.EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(key)) + CSV_SEPARATOR + this.EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(val)));
         }
 
 
@@ -241,12 +240,12 @@ namespace Veldabex.Export
             string line = null;
             foreach (string s in columns)
             {
-                sb.Append(this.EncloseWithDoubleQuotes(s)).Append(CSV_SEPARATOR);
+                sb.Append(this.EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(s))).Append(CSV_SEPARATOR);
             }
             line = sb.ToString();
             // Drops the trailing separator; for ("a","b") the line becomes "a";"b".
             line = line.Substring(0, line.Length - 1);
-            this.WriteLine(line);
+            Writer.WriteLine(line);
         }
 
         public void WriteHtmlTable(HtmlTable table)
@@ -301,28 +300,28 @@ namespace Veldabex.Export
                     if (paddingLeftVal != null)
                     {
                         // Assumes a two-character unit such as "px"; "16px" gives 16/8 = 2 spaces
-                        // before the quoted value. Any other format fails to parse, and the whole
-                        // cell is skipped.
+                        // before the quoted value. Any other format fails to parse, and the cell
+                        // is written empty.
                         paddingLeftVal = paddingLeftVal.Substring(0, paddingLeftVal.Length - 2);
                         paddingLeft = int.Parse(paddingLeftVal)/8;
                         sb.Append(' ', paddingLeft);
                     }
-                    sb.Append(EncloseWithDoubleQuotes(cellValue));
+                    sb.Append(EncloseWithDoubleQuotes(HtmlStringTools.HtmlDecode(cellValue)));
                     sb.Append(CSV_SEPARATOR);
 
                 }
                 catch 
                 {
+                    sb.Append(CSV_SEPARATOR);
                 }
             }
             line = sb.ToString();
-            // Guard so an empty row, with every cell skipped, yields an empty line instead of a
-            // Substring error.
+            // Guard so a row without cells yields an empty line instead of a Substring error.
             if (line.Length > 0)
             {
                 line = line.Substring(0, line.Length - 1);
             }
-            this.WriteLine(line);
+            Writer.WriteLine(line);
         }
 
         public void WriteDataTables(DataSet dataTables)

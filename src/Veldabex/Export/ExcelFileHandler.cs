@@ -393,14 +393,13 @@ namespace Veldabex.Export
                         else
                         {
                             // Builds key_N as the column name and value_N as the first row's value
-                            // for each parameter column; DBNull becomes an empty string. This
-                            // branch reads row 0 directly, so a parameter table with no rows fails
-                            // here, unlike the unstyled branch.
+                            // for each parameter column; DBNull becomes an empty string. Without
+                            // a row, each value reports that, as in the unstyled branch.
                             Dictionary<string, object> parameterDict = new Dictionary<string, object>();
                             for (int columnIndex = 0; columnIndex < dataTableData.Columns.Count; columnIndex++)
                             {
                                 parameterDict.Add(string.Format("key_{0}", columnIndex), (object)dataTableData.Columns[columnIndex].ColumnName);
-                                object filedValue = dataRowData[columnIndex];
+                                object filedValue = dataRowData != null ? dataRowData[columnIndex] : "No result returned from DB!";
                                 if (DBNull.Value.Equals(filedValue))
                                 {
                                     filedValue = string.Empty;

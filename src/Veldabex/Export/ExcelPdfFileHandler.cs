@@ -441,9 +441,8 @@ namespace Veldabex.Export
                         for (int i = 0; i < dataTableData.Columns.Count; i++)
                         {
                             possibleReplacementValues.Add(String.Format("key_{0}", i), dataTableData.Columns[i].ColumnName);
-                            // This requires at least one data row; with a format table and an
-                            // empty result, dataRow is null and this throws.
-                            Object resultValue = dataRow[i];
+                            // Without a data row, each value reports that no result was returned.
+                            Object resultValue = dataRow != null ? dataRow[i] : "No result returned from DB!";
                             if (Object.Equals(System.DBNull.Value, resultValue))
                             {
                                 resultValue = String.Empty;

@@ -250,13 +250,13 @@ namespace Veldabex.Export
 
                         //calc the max-length for each column
                         Dictionary<int, int> maxExportFieldLength = new Dictionary<int, int>();
-                        // Width starts at the Caption length even when the Caption is empty and
-                        // the header prints ColumnName, so a longer ColumnName makes that header
-                        // wider than its cells. Example: Caption "Id" (2) with values "7" and
+                        // Width starts at the length of the header printed, the Caption or, when it
+                        // is empty, the ColumnName. Example: Caption "Id" (2) with values "7" and
                         // "1234" gives width 4.
                         for (int exportFieldCounter = dataTable.Columns.Count - 1; exportFieldCounter >= 0; exportFieldCounter--)
                         {
-                            maxExportFieldLength.Add(exportFieldCounter, dataTable.Columns[exportFieldCounter].Caption.Length);
+                            DataColumn headerColumn = dataTable.Columns[exportFieldCounter];
+                            maxExportFieldLength.Add(exportFieldCounter, (headerColumn.Caption == string.Empty ? headerColumn.ColumnName : headerColumn.Caption).Length);
                         }
                         foreach (DataRow row in dataTable.Rows)
                         {
