@@ -188,7 +188,7 @@ namespace Export.EducationTimes
         /// Keys starting with ":" are resource keys resolved later by ExportKeyValuePair.ToString;
         /// the order added here is the display order.
         /// </summary>
-        private List<ExportKeyValuePair> RetrieveExportUserColumns(AppUser appUser, bool multiYearPeriode, DateTime? preCalculatedText)
+        private List<ExportKeyValuePair> RetrieveExportUserColumns(AppUser appUser, bool multiYearPeriode, DateTime? preCalculationTime)
         {
             var keyValuePair = new List<ExportKeyValuePair>
             {
@@ -202,16 +202,16 @@ namespace Export.EducationTimes
             if (multiYearPeriode)
             {
                 var key = ":AdminTool.Stats.AdminCreditPointStatisticUser.MissingPrecalculationDate";
-                string precalucationValue = string.Empty;
+                string precalculationValue = string.Empty;
                 // Without a pre-calculation date a "missing" message is shown and the placeholder
                 // stays empty.
-                if (preCalculatedText.HasValue)
+                if (preCalculationTime.HasValue)
                 {
                     key = ":AdminTool.Stats.AdminCreditPointStatisticUser.EducationTimePrecalculated";
-                    precalucationValue = preCalculatedText.Value.ToString(appUser.ResourceString(DATETIMEFORMAT));
+                    precalculationValue = preCalculationTime.Value.ToString(appUser.ResourceString(DATETIMEFORMAT));
                 }
 
-                keyValuePair.Add(new ExportKeyValuePair(ExportKeyValuePair.Identifiers.EducationTimePreCalculatedValue) { Key = key, Placeholders = new object[] { precalucationValue } });
+                keyValuePair.Add(new ExportKeyValuePair(ExportKeyValuePair.Identifiers.EducationTimePreCalculatedValue) { Key = key, Placeholders = new object[] { precalculationValue } });
             }
 
             keyValuePair.Add(new ExportKeyValuePair(ExportKeyValuePair.Identifiers.EducationTimeNominalValue) { Key = ":AdminTool.Stats.AdminCreditPointStatisticUser.NominalValueCurrentYearDetail" });
@@ -236,7 +236,6 @@ namespace Export.EducationTimes
             _userValues.ForEach(a => a.Value = null);
 
             // fullname
-            keyValuePair = null;
             keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.Fullname);
             if (keyValuePair != null)
             {
@@ -244,7 +243,6 @@ namespace Export.EducationTimes
             }
 
             // username
-            keyValuePair = null;
             keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.Username);
             if (keyValuePair != null)
             {
@@ -253,7 +251,6 @@ namespace Export.EducationTimes
             }
 
             // regid
-            keyValuePair = null;
             keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.RegisterId);
             if (keyValuePair != null)
             {
@@ -261,7 +258,6 @@ namespace Export.EducationTimes
             }
 
             // date and time
-            keyValuePair = null;
             keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.DateTime);
             if (keyValuePair != null)
             {
@@ -282,7 +278,6 @@ namespace Export.EducationTimes
                     : CommonHelper.GetInt(table.Rows[0]["actualTime"], 0);
 
                 // actualTimeFormatted
-                keyValuePair = null;
                 keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.EducationTimeActualValue);
                 if (keyValuePair != null)
                 {
@@ -290,7 +285,6 @@ namespace Export.EducationTimes
                 }
 
                 // neededTimeFormatted
-                keyValuePair = null;
                 keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.EducationTimeNominalValue);
                 if (keyValuePair != null)
                 {
@@ -298,7 +292,6 @@ namespace Export.EducationTimes
                 }
 
                 // qualificationStart
-                keyValuePair = null;
                 keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.QualificationStartDate);
                 if (keyValuePair != null)
                 {
@@ -306,7 +299,6 @@ namespace Export.EducationTimes
                 }
 
                 // qualificationEnd
-                keyValuePair = null;
                 keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.QualificationEndDate);
                 if (keyValuePair != null)
                 {
@@ -316,7 +308,6 @@ namespace Export.EducationTimes
                 }
 
                 // status
-                keyValuePair = null;
                 keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.Status);
                 if (keyValuePair != null)
                 {
@@ -349,7 +340,6 @@ namespace Export.EducationTimes
                 }
 
                 // keyValuePairPrecalculated
-                keyValuePair = null;
                 keyValuePair = _userValues.SingleOrDefault(a => a.Id == ExportKeyValuePair.Identifiers.EducationTimePreCalculatedValue);
                 // Only quota users get a pre-calculated value; for others it is empty.
                 if (keyValuePair != null)
@@ -413,7 +403,7 @@ namespace Export.EducationTimes
                     Guid educationTimeId = CommonHelper.GetGuid(dr["id"], Guid.Empty);
                     if (educationTimeId != Guid.Empty)
                     {
-                        var exps = RetreiveEducationTimeExchangerDetails(educationTimeId, _qualification.Id);
+                        var exps = RetrieveEducationTimeExchangerDetails(educationTimeId, _qualification.Id);
                         if (exps != null)
                         {
                             if (exps.Exports != null && exps.Exports.Rows.Count > 0)
@@ -468,7 +458,7 @@ namespace Export.EducationTimes
         /// Splits one result into export rows (created set) and acknowledgement rows
         /// (acknowledgementDate set); a row can appear in both.
         /// </summary>
-        private ScoreExportData RetreiveEducationTimeExchangerDetails(Guid educationTimeId, Guid qualificationId)
+        private ScoreExportData RetrieveEducationTimeExchangerDetails(Guid educationTimeId, Guid qualificationId)
         {
             var table = BOCreditPoints.GetScoreExportInfo(educationTimeId, qualificationId);
             ScoreExportData ret = new ScoreExportData();
