@@ -345,7 +345,7 @@ namespace Veldabex.Export
 
         public void WriteDataTable(DataTable dataTable, int tableIndex)
         {
-            int currentColumnIndex = 0;
+            int currentRowIndex = 0;
             try
             {
                 switch (this.ResultFormat)
@@ -406,9 +406,8 @@ namespace Veldabex.Export
                             {
                                 bool first = true;
 
-                                // The name says column, but this counts rows written; the header
-                                // goes in front of data row number exportColumnNamesPosition.
-                                if (this.exportColumnNamesPosition == currentColumnIndex)
+                                // The header goes in front of data row number exportColumnNamesPosition.
+                                if (this.exportColumnNamesPosition == currentRowIndex)
                                 {
                                     foreach (DataColumn column in dataTable.Columns)
                                     {
@@ -440,7 +439,7 @@ namespace Veldabex.Export
                                     Writer.Write(this.EncloseWithDoubleQuotes(System.Convert.ToString(dr[dc])));
                                 }
                                 Writer.WriteLine();
-                                currentColumnIndex++;
+                                currentRowIndex++;
                             }
                         }
                         break;

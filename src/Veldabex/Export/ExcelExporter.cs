@@ -97,7 +97,7 @@ namespace Veldabex.Export
         /// </summary>
         internal void WriteDataTable(DataTable dataTable, int exportColumnNamesPosition, int ActiveSheet)
         {
-            int currentColumnIndex = 0;
+            int currentRowIndex = 0;
             this._xlsFile.ActiveSheet = ActiveSheet;
             // Sheet numbers are 1-based, so the first sheet is "Sheet1".
             this._xlsFile.SheetName = string.Format("Sheet{0}", ActiveSheet.ToString());
@@ -105,7 +105,7 @@ namespace Veldabex.Export
             try
             {
 
-                if (exportColumnNamesPosition == currentColumnIndex)
+                if (exportColumnNamesPosition == currentRowIndex)
                 {
                     int curCol = 0;
                     foreach (DataColumn column in dataTable.Columns)
@@ -139,7 +139,7 @@ namespace Veldabex.Export
             this._xlsFile.NewFile(1);
             this._xlsFile.ActiveFileName = "MDA";
 
-            int currentColumnIndex = 0;
+            int currentRowIndex = 0;
             this._xlsFile.ActiveSheet = 1;
             this._xlsFile.SheetName = string.Format("Sheet1");
 
@@ -147,7 +147,7 @@ namespace Veldabex.Export
             {
                 
                 // Only a position of 0 writes the header row; any other value leaves row 1 empty.
-                if (exportColumnNamesPosition == currentColumnIndex)
+                if (exportColumnNamesPosition == currentRowIndex)
                 {
                     int curCol = 0;
                     foreach (DataColumn column in dataTable.Columns)
@@ -205,10 +205,10 @@ namespace Veldabex.Export
             _page.Response.AddHeader("content-disposition", "attachment;filename=FileName.xls");
             _page.Response.Charset = "";
             _page.Response.ContentType = "application/vnd.ms-excel";
-            StringWriter swStrinWriter = new StringWriter();
-            HtmlTextWriter hwTextWriter = new HtmlTextWriter(swStrinWriter);
-            ctrl.RenderControl(hwTextWriter);
-            _page.Response.Write(swStrinWriter.ToString());
+            StringWriter stringWriter = new StringWriter();
+            HtmlTextWriter htmlTextWriter = new HtmlTextWriter(stringWriter);
+            ctrl.RenderControl(htmlTextWriter);
+            _page.Response.Write(stringWriter.ToString());
             _page.Response.End();
         }
 
@@ -263,32 +263,32 @@ namespace Veldabex.Export
                 // Starts from format 0 and registers a number format per value type; AddFormat
                 // returns the index to pass to SetCellValue.
                 TFlxFormat fmt = file.GetFormat(0);
-                int tmp = 0;
+                int formatIndex = 0;
                 
                 // DateTime and numbers keep their type; anything else is written as text. DBNull
                 // becomes an empty string; a null value throws.
                 if (val is DateTime)
                 {
                     fmt.Format = "dd.MM.yyyy";
-                    tmp = file.AddFormat(fmt);
+                    formatIndex = file.AddFormat(fmt);
                 }
                 else if (val is float || val is double || val is decimal)
                 {
                     fmt.Format = "0.0";
-                    tmp = file.AddFormat(fmt);
+                    formatIndex = file.AddFormat(fmt);
                 }
                 else if (val is Int32 || val is long)
                 {
                     fmt.Format = "0";
-                    tmp = file.AddFormat(fmt);
+                    formatIndex = file.AddFormat(fmt);
                 }
                 else
                 {
                     val = val.ToString();
                     fmt.Format = "default";
-                    tmp = file.AddFormat(fmt);
+                    formatIndex = file.AddFormat(fmt);
                 }
-                file.SetCellValue(rowID, colID, val, tmp);
+                file.SetCellValue(rowID, colID, val, formatIndex);
             
         }
 
