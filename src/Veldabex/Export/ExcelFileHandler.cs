@@ -93,7 +93,7 @@ namespace Veldabex.Export
 
 		#endregion
 
-		#region construvtor
+		#region constructor
 
 		/// <summary>
 		/// new empty ExcelFile
@@ -398,14 +398,14 @@ namespace Veldabex.Export
                             Dictionary<string, object> parameterDict = new Dictionary<string, object>();
                             for (int columnIndex = 0; columnIndex < dataTableData.Columns.Count; columnIndex++)
                             {
-                                parameterDict.Add(string.Format("key_{0}", columnIndex), (object)dataTableData.Columns[columnIndex].ColumnName);
-                                object filedValue = dataRowData != null ? dataRowData[columnIndex] : "No result returned from DB!";
-                                if (DBNull.Value.Equals(filedValue))
+                                parameterDict.Add(string.Format("key_{0}", columnIndex), dataTableData.Columns[columnIndex].ColumnName);
+                                object fieldValue = dataRowData != null ? dataRowData[columnIndex] : "No result returned from DB!";
+                                if (DBNull.Value.Equals(fieldValue))
                                 {
-                                    filedValue = string.Empty;
+                                    fieldValue = string.Empty;
                                 }
 
-                                parameterDict.Add(string.Format("value_{0}", columnIndex), filedValue);
+                                parameterDict.Add(string.Format("value_{0}", columnIndex), fieldValue);
                             }
 
                             // Style row 0 is skipped and rows from 1 on are laid out. Each style
@@ -436,7 +436,7 @@ namespace Veldabex.Export
                                             value = "";
                                         }
                                         // Use TypedField to keep number and date formatting
-                                        object TypedValue = null;
+                                        object typedValue = null;
 
 
                                         // Replaces {token} placeholders with parameter values.
@@ -484,7 +484,7 @@ namespace Veldabex.Export
                                                                 // around it becomes a string.
                                                                 if (foundEnd == 0 && strIndex + 1 == value.Length)
                                                                 {
-                                                                    TypedValue = (object)parameterDict[tokenName];
+                                                                    typedValue = parameterDict[tokenName];
                                                                 }
                                                                 string val = parameterDict[tokenName].ToString();
                                                                 // After the token is replaced, the scan continues
@@ -499,9 +499,9 @@ namespace Veldabex.Export
                                                     continue;
                                             }
                                         }
-                                        if (TypedValue != null)
+                                        if (typedValue != null)
                                         {
-                                            SetTypedField(this._xlsFile, offset + yOffset, xOffset2, TypedValue);
+                                            SetTypedField(this._xlsFile, offset + yOffset, xOffset2, typedValue);
                                         }
                                         else
                                         {

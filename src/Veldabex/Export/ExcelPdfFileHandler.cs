@@ -17,7 +17,7 @@ using FlexCel.Report;
 namespace Veldabex.Export
 {
     /// <summary>
-    /// Excel File Handler. Needs FlexCel library
+    /// Excel-PDF File Handler: the tables are laid out as in Excel and exported as PDF. Needs FlexCel library
     /// </summary>
     public class ExcelPdfFileHandler : IUploadableFileHandler, IFileHandler
     {
@@ -137,7 +137,7 @@ namespace Veldabex.Export
 
         #region constructors
         /// <summary>
-        /// Base Constructor. Initializes a new ExcelFileHandler
+        /// Base Constructor. Initializes a new ExcelPdfFileHandler
         /// </summary>
         public ExcelPdfFileHandler()
         {
@@ -166,7 +166,7 @@ namespace Veldabex.Export
 
         }
         /// <summary>
-        /// Constructor. Initializes a new ExcelFileHandler with an external MemoryStream
+        /// Constructor. Initializes a new ExcelPdfFileHandler with an external MemoryStream
         /// </summary>
         /// <param name="outputStream"></param>
         public ExcelPdfFileHandler(MemoryStream outputStream)
@@ -325,7 +325,7 @@ namespace Veldabex.Export
         }
 
         /**
-         * Writes out the parmameters to the given sheet on the given workbook
+         * Writes out the parameters to the given sheet on the given workbook
          */
         public int WriteParameters(System.Data.DataSet dataSet, int ActiveSheet, int offset)
         {
@@ -482,63 +482,63 @@ namespace Veldabex.Export
                                 Object explicitlySetValueToBeRendered = null;
                                 //replace any '{}' with the variable name in possibleVariableNames
                                 
-                                int l = 0; //start position counter
-                                int o = 0; //deepnes for nested curly braces
+                                int position = 0; //start position
+                                int nestingDepth = 0; //depth of nested curly braces
                                 int nestStartPosition = -1; //marker where the string to be replaced begins in nested operations
                                 // Placeholder scan: "{key_0}" or "{value_0}" is replaced by the
                                 // matching column name or row value, matched without regard to
                                 // case. "{{" right after an opening brace drops the second brace
                                 // and resets the nesting depth, so a literal brace can be written.
-                                for (; l < formatValue.Length; l++)  //we iterate by character
+                                for (; position < formatValue.Length; position++)  //we iterate by character
                                 {
-                                    if(formatValue[l] == '{') {
+                                    if(formatValue[position] == '{') {
                                         //we save first postion where '{' appears
-                                        if(o == 0) {
-                                            nestStartPosition = l;
-                                            o++;
+                                        if(nestingDepth == 0) {
+                                            nestStartPosition = position;
+                                            nestingDepth++;
                                             continue;
                                         }
                                         //we check if we found our first occurance and second also, and context is a 
                                         //found curly brace, like: ....}{} 
-                                        if(nestStartPosition + 1 == l) {
-                                            formatValue = formatValue.Remove(l, 1);
-                                            o = 0;
-                                            l--;
+                                        if(nestStartPosition + 1 == position) {
+                                            formatValue = formatValue.Remove(position, 1);
+                                            nestingDepth = 0;
+                                            position--;
                                         }
                                         continue;
 
                                     }
-                                    if (formatValue[l] == '}')
+                                    if (formatValue[position] == '}')
                                     {
                                         //we found our closing tag
-                                        if (o > 0)
+                                        if (nestingDepth > 0)
                                         {
-                                            o--;
+                                            nestingDepth--;
 
                                             //if this tag is the last one in nesting operation, and it is not empty we will 
                                             //replace the string to be replaced with value or with explicit set
-                                            if (o == 0 && l - nestStartPosition > 1)
+                                            if (nestingDepth == 0 && position - nestStartPosition > 1)
                                             {
-                                                string variableTemplate = formatValue.Substring(nestStartPosition + 1, l - nestStartPosition - 1).ToLower();
+                                                string variableTemplate = formatValue.Substring(nestStartPosition + 1, position - nestStartPosition - 1).ToLower();
                                                 if (possibleReplacementValues.ContainsKey(variableTemplate))
                                                 {
                                                     // When the whole cell is a single placeholder, the
                                                     // raw value is kept so SetTypedField can apply the
                                                     // number or date format instead of writing plain
                                                     // text.
-                                                    if(nestStartPosition == 0 && l + 1 == formatValue.Length) {
+                                                    if(nestStartPosition == 0 && position + 1 == formatValue.Length) {
                                                         explicitlySetValueToBeRendered = possibleReplacementValues[variableTemplate];
                                                     }
                                                     String replacementValue = possibleReplacementValues[variableTemplate].ToString();
 
                                                     formatValue = (((nestStartPosition > 0) ? formatValue.Substring(0, nestStartPosition) : "")
                                                         + replacementValue
-                                                        + (((l < formatValue.Length - 1)) ? formatValue.Substring(l + 1) : ""));
+                                                        + (((position < formatValue.Length - 1)) ? formatValue.Substring(position + 1) : ""));
                                                     // Resume scanning just after the inserted text so
                                                     // braces inside a replacement value are not read as
                                                     // placeholders. Example: "A{value_0}B" with value
-                                                    // "xy" becomes "AxyB" and l moves to the 'y'.
-                                                    l = nestStartPosition + replacementValue.Length - 1;
+                                                    // "xy" becomes "AxyB" and position moves to the 'y'.
+                                                    position = nestStartPosition + replacementValue.Length - 1;
 
                                                 }
                                                 
@@ -563,23 +563,23 @@ namespace Veldabex.Export
                     //render in simple list output with header/result layout
                     case BOReports.ResultFormat.asArrayWithHeader:
 
-                        int ColID = 0, RowID = 0;
+                        int idxFormat = 0, idxNFormat = 0;
                         bool nice_format = this._niceFormat;
                         if(dataTableData.ExtendedProperties.ContainsKey("NiceFormat")) {
                             nice_format = (bool)dataTableData.ExtendedProperties["NiceFormat"];
                         }
                         if (nice_format)
                         {
-                            TFlxBorders Border_all = new TFlxBorders();
-                            Border_all.SetAllBorders(TFlxBorderStyle.Medium, TExcelColor.FromArgb(0, 0, 0));
-                            TFlxBorders Border_s = new TFlxBorders();
-                            Border_s.SetAllBorders(TFlxBorderStyle.Thin, TExcelColor.FromArgb(0, 0, 0));
+                            TFlxBorders borderStyle = new TFlxBorders();
+                            borderStyle.SetAllBorders(TFlxBorderStyle.Medium, TExcelColor.FromArgb(0, 0, 0));
+                            TFlxBorders normalBorderStyle = new TFlxBorders();
+                            normalBorderStyle.SetAllBorders(TFlxBorderStyle.Thin, TExcelColor.FromArgb(0, 0, 0));
 
                             TFlxFormat header_format = (TFlxFormat)_xlsFile.GetDefaultFormat.Clone();
                             TFlxFormat default_format = (TFlxFormat)_xlsFile.GetDefaultFormat.Clone();
 
-                            header_format.Borders = Border_all;
-                            default_format.Borders = Border_s;
+                            header_format.Borders = borderStyle;
+                            default_format.Borders = normalBorderStyle;
 
                             header_format.HAlignment = THFlxAlignment.center;
                             header_format.VAlignment = TVFlxAlignment.center;
@@ -588,8 +588,8 @@ namespace Veldabex.Export
                             default_format.VAlignment = TVFlxAlignment.center;
                             default_format.WrapText = true;
 
-                            ColID = _xlsFile.AddFormat(header_format);
-                            RowID = _xlsFile.AddFormat(default_format);
+                            idxFormat = _xlsFile.AddFormat(header_format);
+                            idxNFormat = _xlsFile.AddFormat(default_format);
 
                         }
                         // Headers are written only when the static exportColumnNamesPosition is 0,
@@ -606,7 +606,7 @@ namespace Veldabex.Export
                                 // The per-table nice_format decides, as for the rows below.
                                 if (nice_format)
                                 {
-                                    _xlsFile.SetCellFormat(1 + offset, activeColumn, ColID);
+                                    _xlsFile.SetCellFormat(1 + offset, activeColumn, idxFormat);
                                     _xlsFile.SetColWidth(activeColumn, (int)(FlexCel.Core.ExcelMetrics.ColMult(_xlsFile) * ColumnWidth));
                                 }
                                 activeColumn++;
@@ -630,7 +630,7 @@ namespace Veldabex.Export
                             {
                                 if (nice_format)
                                 {
-                                    _xlsFile.SetCellFormat(activeRow + offset, col, RowID);
+                                    _xlsFile.SetCellFormat(activeRow + offset, col, idxNFormat);
                                 }
                                 SetTypedField(_xlsFile, activeRow + offset, col, datarow, column.ColumnName);
                                 col++;
