@@ -24,7 +24,7 @@ namespace Veldabex.Export {
         /// <summary>
         /// Version assumed when an imported document carries no appversion attribute.
         /// </summary>
-        private const string XMLATTR_VELDABEX_DEFAUL_IMPORT_APPVERSION = "7.0"; 
+        private const string XMLATTR_VELDABEX_DEFAULT_IMPORT_APPVERSION = "7.0"; 
 
         public static string XMLAppVersionName { get { return XMLATTR_VELDABEX_APPVERSION_NAME; } }
         /// <summary>
@@ -187,11 +187,11 @@ namespace Veldabex.Export {
         /// version is returned.
         /// </summary>
         protected virtual string ReadApplicationVersion(XmlReader reader) {
-            string applicationVersion = XMLATTR_VELDABEX_DEFAUL_IMPORT_APPVERSION;
+            string applicationVersion = XMLATTR_VELDABEX_DEFAULT_IMPORT_APPVERSION;
 
             if (reader != null && reader.AttributeCount > 0) {
                 try {
-                    applicationVersion = reader.GetAttribute(XMLATTR_VELDABEX_APPVERSION_NAME) ?? XMLATTR_VELDABEX_DEFAUL_IMPORT_APPVERSION;
+                    applicationVersion = reader.GetAttribute(XMLATTR_VELDABEX_APPVERSION_NAME) ?? XMLATTR_VELDABEX_DEFAULT_IMPORT_APPVERSION;
                 }
                 catch { }
             }

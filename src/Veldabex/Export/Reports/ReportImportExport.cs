@@ -201,7 +201,7 @@ namespace Veldabex.Export.Reports
                     break;
             }
 
-            //Test if any additional objects were referenced when exportint reports or parameters
+            //Test if any additional objects were referenced when exporting reports or parameters
             //In that case add them to export file
             while (dependentReports.Count > 0 || dependentParameters.Count > 0 || dependentParameterTypes.Count > 0)
             {
@@ -228,8 +228,6 @@ namespace Veldabex.Export.Reports
             }
 
             //Write Document to stream
-            Encoding enc = writer.Settings.Encoding;
-
             // Only the content of the document is written, through the caller's writer. The
             // declaration node created above is part of that content.
             doc.WriteContentTo(writer);
@@ -463,7 +461,7 @@ namespace Veldabex.Export.Reports
                 WriteOptionalAttribute(executionDetailsElement, XML_ATT_EXTRA_PARAMS, dr[XML_ATT_EXTRA_PARAMS], false);
                 #endregion
 
-                #region Assingments - Mandators (Applications)
+                #region Assignments - Mandators (Applications)
                 // The Mandators element is appended after its attributes have been set. Each child
                 // holds only the name of an assigned client application, and import applies the
                 // assignments by name.
@@ -474,8 +472,8 @@ namespace Veldabex.Export.Reports
                 // The "as int?" cast gives null for DBNull or for a non-int column type, and null
                 // compares unequal to 1. So any value that is not a boxed int 1 is written as
                 // false.
-                WriteOptionalAttribute(assignedMandatorsElement, XML_ATT_IS_STANDARD, (dr[XML_ATT_IS_STANDARD] as int?) == (int?)1, false);
-                WriteOptionalAttribute(assignedMandatorsElement, XML_ATT_IS_USED_BY_MENU, (dr[XML_ATT_IS_USED_BY_MENU] as int?) == (int?)1, false);
+                WriteOptionalAttribute(assignedMandatorsElement, XML_ATT_IS_STANDARD, (dr[XML_ATT_IS_STANDARD] as int?) == 1, false);
+                WriteOptionalAttribute(assignedMandatorsElement, XML_ATT_IS_USED_BY_MENU, (dr[XML_ATT_IS_USED_BY_MENU] as int?) == 1, false);
                 reportElement.AppendChild(assignedMandatorsElement);
 
                 foreach (DataRow assignedMandatorRow in BOReports.GetReportMandators(id).Rows)
@@ -882,10 +880,10 @@ namespace Veldabex.Export.Reports
             // readd main app id
             mandatorID = GetOptionalAttributeGuid(reportElement, XML_ATT_MANDATOR_ID, mandatorID);
             // set Standard Out of box Report
-            var isstandardOutofBox = false;
+            var isStandardOutOfBox = false;
             if (!mandatorID.HasValue)
             {
-                isstandardOutofBox = true;
+                isStandardOutOfBox = true;
             }
             Guid mandatorIDFinal = Guid.Empty;
             if (mandatorID != null)
@@ -914,7 +912,7 @@ namespace Veldabex.Export.Reports
             mandatorIDFinal = GetValidatedMandatorID(new Guid?(mandatorIDFinal)).Value;
 
             BOReports.MandatorMode mandatorMode = BOReports.ParseMandatorMode(GetOptionalAttribute(mandatorsElement, XML_ATT_MANDATOR_MODE));
-            if (isstandardOutofBox)
+            if (isStandardOutOfBox)
                 mandatorMode = (BOReports.MandatorMode)(-1);
 
             bool isStandard = GetOptionalAttributeBool(mandatorsElement, XML_ATT_IS_STANDARD, false);
