@@ -741,9 +741,9 @@ namespace Veldabex.Export
 
             // The PDF is written into the same buffer as any earlier content. The stream is
             // returned still open, and GetFileURL or GetFileID later uploads it.
-            using (FlexCelPdfExport Exp = new FlexCelPdfExport(_excelFileHandler.XlsFile, true))
+            using (FlexCelPdfExport pdfExport = new FlexCelPdfExport(_excelFileHandler.XlsFile, true))
             {
-                Exp.Export(_stream);
+                pdfExport.Export(_stream);
                 // Attention: Weird bug with newer Flexcel - seems i couldn't come closer than this workaround
                 // workaround: normal _excelSavedStream contains only full byte output, not correct lenght of stream - want to change this but could'nt get it working
                 // so for now we need to get the unary output via temporary _xlsFile.DataStream and append additional score for fbyte

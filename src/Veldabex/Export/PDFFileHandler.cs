@@ -106,7 +106,7 @@ namespace Veldabex.Export
 
 
         /// <summary>
-        /// Shown code never reads or writes this field.
+        /// Nothing reads or writes this field.
         /// </summary>
         internal int exportColumnNamesPosition = 0;
 
@@ -216,9 +216,7 @@ namespace Veldabex.Export
             // the closing WriteLine runs only on success.
             try
             {                
-                ResultFormat format = ResultFormat;
-
-                switch (format)
+                switch (ResultFormat)
                 {
                     case ResultFormat.NONE:
                     case ResultFormat.GRAPH:

@@ -174,14 +174,14 @@ namespace Veldabex.Export.Trainings
 
 			// Educationtime
 			TrainingEventModel.EducationTime = Convert.ToInt32(xlsFile.GetCellValue(10, 2)) * 45;
-			TrainingEventModel.InheritEducationTime = TrainingEventModel.EducationTime == 0 ? true : false;
+			TrainingEventModel.InheritEducationTime = TrainingEventModel.EducationTime == 0;
 			WriteLog($@"{_user.ResourceString("AdminTool.General.Caption.EducationTime")}: {TrainingEventModel.EducationTime}");
 
 			// Learning type
-			if (!((xlsFile.GetCellValue(11, 2)).ToString()).ToString().Equals("0"))
+			if (!xlsFile.GetCellValue(11, 2).ToString().Equals("0"))
 			{
-				TrainingEventModel.LearningTypeId = DetermineLearningTypeId(((xlsFile.GetCellValue(11, 2)).ToString()));
-				WriteLog($@"{_user.ResourceString("AdminTool.General.Caption.LearningType")}: {((xlsFile.GetCellValue(11, 2)).ToString()).ToString()}");
+				TrainingEventModel.LearningTypeId = DetermineLearningTypeId(xlsFile.GetCellValue(11, 2).ToString());
+				WriteLog($@"{_user.ResourceString("AdminTool.General.Caption.LearningType")}: {xlsFile.GetCellValue(11, 2).ToString()}");
 			}
 			// if there still is no setting for the learningtype set the error
 			if (!TrainingEventModel.LearningTypeId.HasValue && (TrainingEventModel.EducationTime > 0 || (TrainingEventModel.InheritEducationTime && TrainingEventModel.EducationTimeFromTitle > 0)))
