@@ -148,10 +148,10 @@ namespace Veldabex.Export
             LoadData(DSSource, new MemoryStream());
         }
 
-        public CSVFileHandler(DataTable DSSource)
+        public CSVFileHandler(DataTable DTSource)
             : this()
         {
-            LoadData(DSSource, new MemoryStream());
+            LoadData(DTSource, new MemoryStream());
 
         }
         #endregion

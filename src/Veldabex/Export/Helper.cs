@@ -10,7 +10,7 @@ namespace Veldabex.Export
         #region "definitions"
 
         /// <summary>
-        /// Enum for eport format
+        /// Enum for export format
         /// </summary>
         [Obsolete("Because of circular reference issues between Export and BizObjects this enum is copied to Veldabex.Core.Enums.ExportFormat.  Please use that instead, this one will eventually be removed.")]
         public enum ExportFormat
